@@ -1,0 +1,393 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Diagnostics.CodeAnalysis;
+using System.Drawing;
+using System.Net.Security;
+using System.Runtime.InteropServices;
+using System.Security.Authentication;
+using System.Security.Principal;
+using System.Security.Cryptography;
+using System.Threading;
+using System.Security.Cryptography.X509Certificates;
+using System.Web.Script.Serialization;
+using System.Windows.Forms;
+using GarvoVio;
+
+namespace GarvoVio {
+internal sealed class OfflineCatalogBrowser : Form {
+    private readonly InstalledCatalogIndex index = InstalledCatalog.Current;
+    private readonly TextBox query = new TextBox();
+    private readonly TextBox details = new TextBox();
+    private readonly ComboBox types = new ComboBox();
+    private readonly ComboBox plugins = new ComboBox();
+    private readonly ListView rows = new ListView();
+    private readonly Label totals = new Label();
+    private readonly System.Windows.Forms.Timer searchTimer = new System.Windows.Forms.Timer();
+    private readonly Button previous = new Button();
+    private readonly Button next = new Button();
+    private int page;
+    internal OfflineCatalogBrowser() {
+        Text = "Fallout 4 · Offline installed-item catalogue";
+        ClientSize = new Size(1060, 720);
+        MinimumSize = new Size(800, 580);
+        Font = new Font("Segoe UI", 10F);
+        AutoScaleMode = AutoScaleMode.Dpi;
+        BackColor = Color.FromArgb(17, 25, 21);
+        ForeColor = Color.FromArgb(224, 238, 224);
+        var panel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 5, Padding = new Padding(18) };
+        Controls.Add(panel);
+        panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 52F));
+        panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 42F));
+        panel.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+        panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 126F));
+        panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 42F));
+        var heading = new Label {
+            Text = "Search names, editor IDs or plugin|local keys. Inventory and quest-related base forms are included.\nOffline browser: gameplay grants require the matching staged in-game menu and backend.",
+            Dock = DockStyle.Fill,
+            AutoSize = false
+        };
+        panel.Controls.Add(heading, 0, 0);
+        var filters = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 3 };
+        filters.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50F));
+        filters.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 18F));
+        filters.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 32F));
+        panel.Controls.Add(filters, 0, 1);
+        query.Dock = DockStyle.Fill;
+        query.MaxLength = 128;
+        filters.Controls.Add(query, 0, 0);
+        types.Dock = DockStyle.Fill;
+        types.DropDownStyle = ComboBoxStyle.DropDownList;
+        plugins.Dock = DockStyle.Fill;
+        plugins.DropDownStyle = ComboBoxStyle.DropDownList;
+        filters.Controls.Add(types, 1, 0);
+        filters.Controls.Add(plugins, 2, 0);
+        types.Items.Add("All categories");
+        plugins.Items.Add("All source plugins");
+        var categories = new SortedSet<string>();
+        // Plugin names are de-duplicated ignoring case. Both origin and winning source are listed,
+        // so either can be picked as a filter.
+        var pluginNames = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
+        if (index != null) foreach (InstalledCatalogEntry entry in index.Entries) {
+            categories.Add(entry.Signature);
+            pluginNames.Add(entry.OriginPlugin);
+            pluginNames.Add(entry.SourcePlugin);
+        }
+        foreach (string category in categories) types.Items.Add(category);
+        foreach (string source in pluginNames) plugins.Items.Add(source);
+        // Both selections are set before the SelectedIndexChanged handlers are attached, so
+        // construction runs Search only once, at the end.
+        types.SelectedIndex = 0;
+        plugins.SelectedIndex = 0;
+        rows.Dock = DockStyle.Fill;
+        rows.View = View.Details;
+        rows.FullRowSelect = true;
+        rows.MultiSelect = false;
+        rows.HideSelection = false;
+        rows.Columns.Add("Name / unnamed editor ID", 290);
+        rows.Columns.Add("Type", 60);
+        rows.Columns.Add("Winning source", 210);
+        rows.Columns.Add("Stable form key", 275);
+        rows.Columns.Add("Grant policy", 130);
+        rows.BackColor = Color.FromArgb(25, 38, 31);
+        rows.ForeColor = ForeColor;
+        panel.Controls.Add(rows, 0, 2);
+        details.Dock = DockStyle.Fill;
+        details.Multiline = true;
+        details.ReadOnly = true;
+        details.ScrollBars = ScrollBars.Vertical;
+        details.BackColor = BackColor;
+        details.ForeColor = ForeColor;
+        panel.Controls.Add(details, 0, 3);
+        var footer = new FlowLayoutPanel { Dock = DockStyle.Fill };
+        previous.Text = "Previous";
+        next.Text = "Next";
+        totals.AutoSize = true;
+        totals.Padding = new Padding(12, 5, 0, 0);
+        footer.Controls.Add(previous); footer.Controls.Add(next); footer.Controls.Add(totals);
+        panel.Controls.Add(footer, 0, 4);
+        searchTimer.Interval = 200;
+        // The timer is stopped before searching so it fires once per burst of typing. A new query
+        // always restarts at page 0.
+        searchTimer.Tick += delegate { searchTimer.Stop(); page = 0; Search(); };
+        // Restarting on every keystroke means the search runs only after 200 ms without typing.
+        query.TextChanged += delegate { searchTimer.Stop(); searchTimer.Start(); };
+        types.SelectedIndexChanged += delegate { page = 0; Search(); };
+        plugins.SelectedIndexChanged += delegate { page = 0; Search(); };
+        previous.Click += delegate { if (page > 0) { page--; Search(); } };
+        // No upper bound is checked here. This relies on Next being disabled on the last page and
+        // on the clamp in Search.
+        next.Click += delegate { page++; Search(); };
+        rows.SelectedIndexChanged += delegate { ShowSelection(); };
+        // The timer is stopped and disposed so a pending tick cannot run Search after the form
+        // closes.
+        FormClosed += delegate { searchTimer.Stop(); searchTimer.Dispose(); };
+        Search();
+    }
+    void Search() {
+        rows.Items.Clear();
+        // A null index means the catalogue failed to load. The load error is shown and both paging
+        // buttons stay disabled, so no other path reaches index.Search.
+        if (index == null) { details.Text = InstalledCatalog.LoadError; previous.Enabled = false; next.Enabled = false; return; }
+        try {
+            string filter = query.Text;
+            // Index 0 is the "All" entry. Only a real selection adds a term to the text query, so
+            // index.Search receives a single filter string.
+            if (types.SelectedIndex > 0) filter += " type:" + types.SelectedItem;
+            if (plugins.SelectedIndex > 0) filter += " plugin:\"" + plugins.SelectedItem + "\"";
+            int matches;
+            List<InstalledCatalogEntry> found = index.Search(filter, page, out matches);
+            // A page past the end, for example after a narrower filter, jumps back to the last
+            // page. This assumes 40 rows per page, the same figure the Next check uses: 85 matches
+            // gives page (85-1)/40 = 2, and 0 matches gives Math.Max(0, -1/40) = 0.
+            if (found.Count == 0 && page > 0) { page = Math.Max(0, (matches - 1) / 40); found = index.Search(filter, page, out matches); }
+            rows.BeginUpdate();
+            foreach (InstalledCatalogEntry entry in found) {
+                var item = new ListViewItem(new string[] {
+                    entry.DisplayName, entry.Signature, entry.SourcePlugin, entry.Key,
+                    entry.InventoryAddable ? "Eligible, bounded" : (entry.InventoryType ? "Advanced / unsupported" : "Noninventory")
+                });
+                item.Tag = entry;
+                rows.Items.Add(item);
+            }
+            rows.EndUpdate();
+            totals.Text = matches.ToString("N0") + " results · page " + (page + 1) + " · zero game queries";
+            previous.Enabled = page > 0;
+            // Next stays enabled only while rows remain beyond this page. With 80 matches on page
+            // index 1, 2*40 = 80 is not below 80, so it is disabled.
+            next.Enabled = (page + 1) * 40 < matches;
+            // Selecting the first row raises SelectedIndexChanged, which fills the details box
+            // through ShowSelection.
+            if (rows.Items.Count > 0) rows.Items[0].Selected = true; else details.Text = "No matching base forms.";
+        } catch (Exception error) {
+            details.Text = error.Message;
+        }
+    }
+    void ShowSelection() {
+        // Clearing the list raises selection changes with nothing selected. Those are ignored so
+        // the details text is kept.
+        if (rows.SelectedItems.Count != 1) return;
+        var entry = (InstalledCatalogEntry)rows.SelectedItems[0].Tag;
+        details.Text = entry.DisplayName + "\r\n" + entry.Key + " · " + entry.EditorId + "\r\nOrigin: " + entry.OriginPlugin + " · winning source: " + entry.SourcePlugin + " · " + (entry.Light ? "light-header namespace" : "normal-header namespace") + " · " + (entry.Active ? "active" : "disabled") + "\r\n" + (entry.InventoryAddable ? "Grant eligible after runtime preflight; per-request maximum " + entry.Maximum : entry.GrantBlockReason) + "\r\nQuest status: " + entry.QuestStatus + ". A copied base form does not complete a quest; item scripts may run. Legendary/reference-specific instances are not exhaustively enumerated.";
+    }
+}
+internal static class ClientUiPolicy {
+    internal static bool ResultVisible(bool desktopAction, bool guardianStartup, bool overlay, bool closing) {
+        // A result is shown only for a desktop action while no overlay is up and the window is not
+        // closing.
+        return desktopAction && !overlay && !closing;
+    }
+}
+
+internal sealed class ActionScope {
+    internal readonly string Verb, Key;
+    /// <summary>
+    /// A null verb or key becomes empty, so comparisons never see null.
+    /// </summary>
+    internal ActionScope(string verb, string key) { Verb = verb ?? ""; Key = key ?? ""; }
+    /// <summary>
+    /// Any two progression verbs conflict with each other, whatever their keys.
+    /// </summary>
+    static bool Progression(string verb) { return verb.Equals("master_locks", StringComparison.OrdinalIgnoreCase) || verb.Equals("special_to10", StringComparison.OrdinalIgnoreCase) || verb.Equals("reach_chart_level", StringComparison.OrdinalIgnoreCase) || verb.Equals("perk_points_topup", StringComparison.OrdinalIgnoreCase) || verb.Equals("points_for_missing", StringComparison.OrdinalIgnoreCase) || ProfessionalActions.ConflictDomain(verb) == "progression"; }
+    /// <summary>
+    /// The professional domain is checked before the settlement domain. The result is null when
+    /// neither knows the verb.
+    /// </summary>
+    static string Domain(string verb) { return ProfessionalActions.ConflictDomain(verb) ?? SettlementActions.ConflictDomain(verb); }
+    internal bool ConflictsWith(ActionScope other) {
+        if (other == null) return false;
+        var domain = Domain(Verb); var otherDomain = Domain(other.Verb);
+        // There are three conflict rules: both verbs are progression, both share a non-null
+        // domain, or verb and key are equal ignoring case. The null check keeps two verbs without
+        // a domain from matching through null == null.
+        return (Progression(Verb) && Progression(other.Verb)) || (domain != null && domain == otherDomain) || (string.Equals(Verb, other.Verb, StringComparison.OrdinalIgnoreCase) && string.Equals(Key, other.Key, StringComparison.OrdinalIgnoreCase));
+    }
+}
+
+internal sealed class ClientOperationLease {
+    internal readonly ActionScope Scope; internal readonly long StartedMilliseconds, DeadlineMilliseconds; internal readonly Guid Id = Guid.NewGuid();
+    /// <summary>
+    /// The flags are volatile because Expired and Ended are read outside the policy lock.
+    /// </summary>
+    readonly Func<long> clock; volatile bool ended, expired; internal Action DeadlineAction; internal bool ShowStatus;
+    internal ClientOperationLease(ActionScope scope, Func<long> now, long? absoluteDeadline = null) {
+        Scope = scope; ShowStatus = false; clock = now; StartedMilliseconds = now();
+        // The deadline saturates at long.MaxValue instead of overflowing. A start of 500 gives
+        // 10500.
+        long ends = StartedMilliseconds > long.MaxValue - 10000L ? long.MaxValue : StartedMilliseconds + 10000L;
+        // An absolute deadline can only shorten the ten-second window, never extend it.
+        DeadlineMilliseconds = absoluteDeadline.HasValue ? Math.Min(ends, absoluteDeadline.Value) : ends;
+    }
+    /// <summary>
+    /// The deadline is exclusive, so 10499 is live and 10500 is expired. A clock reading before the
+    /// start also counts as expired.
+    /// </summary>
+    internal bool Expired { get { long value = clock(); return expired || value < StartedMilliseconds || value >= DeadlineMilliseconds; } }
+    internal int RemainingMilliseconds {
+        get {
+            long value = clock();
+            if (ended || expired || value < StartedMilliseconds || value >= DeadlineMilliseconds) return 0;
+            // Capped at 10000, which keeps the int cast in range. At 10499 against 10500 the
+            // result is 1.
+            return (int)Math.Min(10000L, DeadlineMilliseconds - value);
+        }
+    }
+    internal bool Ended { get { return ended; } }
+    /// <summary>
+    /// Expiry is sticky. Ending without a timeout never clears an earlier expiry.
+    /// </summary>
+    internal void End(bool timedOut) { ended = true; expired = expired || timedOut; }
+}
+
+internal sealed class ClientRequestPolicy {
+    readonly object gate = new object(); readonly Func<long> clock; ClientOperationLease current;
+    /// <summary>
+    /// This is per thread. It must be set on the thread that makes the transport call, or
+    /// TransportBudget falls back to the caller's maximum.
+    /// </summary>
+    [ThreadStatic] internal static ClientOperationLease ThreadLease;
+    internal ClientRequestPolicy(Func<long> monotonicMilliseconds) { clock = monotonicMilliseconds; }
+    internal ClientOperationLease Current { get { lock (gate) return current; } }
+    internal ClientOperationLease Begin(ActionScope scope, long? absoluteDeadline = null) {
+        lock (gate) {
+            // The superseded lease is marked timed out, so it fails MaySend, Publish and Finish
+            // even before its own deadline.
+            if (current != null) current.End(true);
+            current = new ClientOperationLease(scope, clock, absoluteDeadline);
+            return current;
+        }
+    }
+    internal bool MaySend(ClientOperationLease lease) { lock (gate) return lease != null && object.ReferenceEquals(current, lease) && !lease.Ended && !lease.Expired; }
+    internal bool MayPublish(ClientOperationLease lease) { return MaySend(lease); }
+    internal bool Publish(ClientOperationLease lease, Action publish) {
+        lock (gate) {
+            // The publish delegate runs inside the lock, so Begin or ExpireCurrent cannot replace
+            // the owner between the check and the publish. A slow delegate blocks every other
+            // caller of this policy.
+            if (lease == null || !object.ReferenceEquals(current, lease) || lease.Ended || lease.Expired) return false;
+            publish();
+            return true;
+        }
+    }
+    internal bool Finish(ClientOperationLease lease) {
+        lock (gate) {
+            // A lease that is superseded, expired or already ended is not the owner.
+            bool owns = lease != null && object.ReferenceEquals(current, lease) && !lease.Ended && !lease.Expired;
+            if (owns) current = null;
+            // The lease is always ended. A non-owner is marked timed out, so a second Finish
+            // returns false.
+            if (lease != null) lease.End(!owns);
+            return owns;
+        }
+    }
+    internal ClientOperationLease ExpireCurrent() {
+        lock (gate) {
+            // Finish and ExpireCurrent both run under the lock, and Finish refuses expired leases.
+            // For any lease exactly one of them succeeds.
+            if (current == null || !current.Expired) return null;
+            var expiredLease = current; current = null; expiredLease.End(true); return expiredLease;
+        }
+    }
+    /// <summary>
+    /// This converts Stopwatch ticks to milliseconds. Stopwatch is used because it does not follow
+    /// wall-clock changes.
+    /// </summary>
+    internal static long MonotonicMilliseconds() { return (long)(Stopwatch.GetTimestamp() * (1000.0 / Stopwatch.Frequency)); }
+    // A selected operation may never renew the ten-second outcome window.  Every
+    // transport call is clamped to the remaining exact millisecond budget.
+    internal static int TransportBudget(int maximum) {
+        var lease = ThreadLease;
+        if (lease == null) return maximum;
+        int remaining = lease.RemainingMilliseconds;
+        // Throwing here means no wait is started after the deadline, and no fresh window is
+        // opened.
+        if (remaining <= 0) throw new TimeoutException("Failed to confirm within 10 seconds; result unconfirmed. No late mutation is submitted.");
+        return Math.Min(maximum, remaining);
+    }
+}
+
+internal static class ClientRequestPolicyTests {
+    internal static void Run(Action<bool,string> check) {
+        var stealthInventory = new ActionScope("add", "Fallout4.esm|0000000f");
+        var reverseCase = new ActionScope("ADD", "FALLOUT4.ESM|0000000F");
+        var differentInventory = new ActionScope("add", "Fallout4.esm|00075fe4");
+        check(stealthInventory.ConflictsWith(reverseCase) && reverseCase.ConflictsWith(stealthInventory), "request scopes compare exact semantic verb/key without casing bypass");
+        check(!stealthInventory.ConflictsWith(differentInventory) && !stealthInventory.ConflictsWith(new ActionScope("godmode", "godmode")), "unrelated inventory keys and God Mode do not inherit another action's conflict");
+        check(new ActionScope("godmode", "godmode").ConflictsWith(new ActionScope("GODMODE", "GODMODE")), "both God Mode directions share one conflict scope independent of amount");
+        check(new ActionScope("fuel", "fuel").ConflictsWith(new ActionScope("FUEL", "FUEL")), "fuel enable and restore share one conflict scope independent of amount");
+        check(!stealthInventory.ConflictsWith(new ActionScope("count", "Fallout4.esm|0000000f")), "a read-only count has a separate request scope from an inventory mutation");
+        var removedFuture = new ActionScope("add", "RemovedContent.esl|000000ff");
+        check(removedFuture.ConflictsWith(new ActionScope("ADD", "removedcontent.esl|000000FF")) && !removedFuture.ConflictsWith(stealthInventory), "historical removed-content scopes retain exact conflicts without requiring today's catalogue");
+
+        // The closure captures now, so each assignment below moves the policy's clock.
+        long now = 500; var policy = new ClientRequestPolicy(delegate { return now; });
+        var first = policy.Begin(stealthInventory);
+        check(first.Id != Guid.Empty && first.Scope.ConflictsWith(stealthInventory), "operation captures a nonempty independent identity and selected scope");
+        check(first.StartedMilliseconds == 500 && first.DeadlineMilliseconds == 10500, "ten-second deadline starts at action begin using injected monotonic time");
+        check(object.ReferenceEquals(policy.Current, first) && policy.MaySend(first) && policy.MayPublish(first), "current unexpired operation alone may send and publish");
+        ClientRequestPolicy.ThreadLease = first;
+        check(ClientRequestPolicy.TransportBudget(6000) == 6000, "transport uses its normal bound while enough total operation budget remains");
+        // One millisecond before the exclusive deadline.
+        now = 10499;
+        check(policy.MaySend(first) && policy.MayPublish(first) && policy.ExpireCurrent() == null, "operation remains usable one millisecond before total deadline");
+        check(ClientRequestPolicy.TransportBudget(6000) == 1, "transport wait is clamped to the one millisecond left in the total action budget");
+        now = 10500;
+        check(!policy.MaySend(first) && !policy.MayPublish(first), "exact ten-second boundary forbids any late preflight mutation or UI publication");
+        bool refused = false; try { ClientRequestPolicy.TransportBudget(6000); } catch (TimeoutException) { refused = true; }
+        check(refused, "expired thread context refuses a new transport operation instead of starting another timeout window");
+        ClientRequestPolicy.ThreadLease = null;
+        check(object.ReferenceEquals(policy.ExpireCurrent(), first) && first.Expired && policy.Current == null, "expiry releases current UI ownership while retaining the original lease identity");
+        check(policy.ExpireCurrent() == null && !policy.Finish(first), "expiry is idempotent and cannot be relabeled as an in-time completion");
+
+        now = 11000; var second = policy.Begin(differentInventory);
+        check(second.Id != first.Id && policy.MaySend(second), "unrelated action gets a distinct usable generation after the earlier deadline");
+        check(!policy.MaySend(first) && !policy.MayPublish(first), "expired original worker cannot submit or replace a newer action's result");
+        check(!policy.Finish(first) && object.ReferenceEquals(policy.Current, second), "late original completion cannot clear unrelated newer busy state");
+        check(policy.Finish(second) && policy.Current == null, "only current in-time completion releases its UI ownership");
+        check(!policy.Finish(second) && !policy.MaySend(second) && !policy.MayPublish(second), "finished action cannot send, publish or finish twice");
+
+        // Begin supersedes the godmode lease one millisecond after it started, well before its
+        // deadline.
+        now = 20000; var superseded = policy.Begin(new ActionScope("godmode", "godmode")); now = 20001;
+        var replacement = policy.Begin(new ActionScope("fuel", "fuel"));
+        check(!policy.MaySend(superseded) && !policy.MayPublish(superseded) && !policy.Finish(superseded), "replaced generation fails closed even before its own deadline");
+        check(object.ReferenceEquals(policy.Current, replacement) && policy.MayPublish(replacement), "old generation completion cannot consume newer action ownership");
+
+        now = 30000; check(policy.MaySend(replacement) && policy.ExpireCurrent() == null, "new action budget is independent of the previous action's start time");
+        now = 30001; check(!policy.MaySend(replacement) && !policy.MayPublish(replacement) && object.ReferenceEquals(policy.ExpireCurrent(), replacement), "each action has its own exact ten-second boundary");
+        // The lease expires through the timer path only. Its identity must survive for later
+        // recovery.
+        now = 40000; var pendingStealth = policy.Begin(stealthInventory); now = 50000; policy.ExpireCurrent();
+        check(pendingStealth.Id != Guid.Empty && pendingStealth.Scope.ConflictsWith(reverseCase), "deadline expiration preserves original GUID and conflict identity for durable recovery");
+        var later = policy.Begin(differentInventory);
+        check(!policy.Finish(pendingStealth) && object.ReferenceEquals(policy.Current, later), "late pending completion never retires a replacement operation through UI lifetime bookkeeping");
+        policy.Finish(later);
+
+        now = 60000; var racing = new ClientRequestPolicy(delegate { return now; });
+        var raceOperation = racing.Begin(new ActionScope("godmode", "godmode"));
+        bool finished = true, expiredExtra = false; int timeoutEvents = 0;
+        now = 70000; // Operation is expired, but the timer has not yet run.
+        // In this scenario Finish must fail, because the lease is already past its deadline.
+        if (racing.Finish(raceOperation)) { finished = false; expiredExtra = true; }
+        // The timer release must then still return the same lease, exactly once.
+        var timerReleased = racing.ExpireCurrent();
+        if (timerReleased != null) { finished = false; timeoutEvents++; }
+        check(!finished && !expiredExtra && timeoutEvents == 1 && object.ReferenceEquals(timerReleased, raceOperation), "completion arriving after deadline but before timer cannot lose the timer release or leave GUI permanently busy");
+        check(racing.Current == null && racing.ExpireCurrent() == null && !racing.Finish(raceOperation), "finish-before-expiry-tick releases exact generation once without late success or duplicate timeout");
+    }
+}
+internal static class NativeProgressionDetailTests {
+    internal static void Run(Action<bool,string> check) {
+        // A reply that verifies. Each case below changes one field of it, and verification must
+        // fail.
+        var completion = new BridgeReply { Status = "OK", Before = 12, After = 50, Detail = "Chart prerequisite reached via direct engine XP reward; targetXP=98000;awarded=91176;xp_before=6824.742676;xp_after=98000.742188;no_SetLevel_or_XP_setter" };
+        check(ProgressionSnapshot.LevelVerified(completion), "actual native XP reply with the space after its prose prefix verifies original level12 to50 and bounded award91176");
+        check(!ProgressionSnapshot.LevelVerified(new BridgeReply { Status = "ERROR", Before = 12, After = 50, Detail = completion.Detail }), "actual-looking XP prose without an OK completion cannot resolve the original mutation");
+        check(!ProgressionSnapshot.LevelVerified(new BridgeReply { Status = "OK", Before = 12, After = 49, Detail = completion.Detail }), "native XP detail cannot substitute for observed prerequisite level50");
+        check(!ProgressionSnapshot.LevelVerified(new BridgeReply { Status = "OK", Before = 12, After = 50, Detail = completion.Detail.Replace("awarded=91176", "awarded=91177") }), "rounded XP award must match the exact target minus native before XP");
+        check(!ProgressionSnapshot.LevelVerified(new BridgeReply { Status = "OK", Before = 12, After = 50, Detail = completion.Detail.Replace("xp_after=98000.742188", "xp_after=97999.742188") }), "XP completion below the engine target remains unverified despite a level field");
+        check(!ProgressionSnapshot.LevelVerified(new BridgeReply { Status = "OK", Before = 12, After = 50, Detail = completion.Detail.Replace("targetXP=98000", "targetXP=Infinity") }), "nonfinite engine target text cannot resolve XP recovery");
+    }
+}
+} // namespace GarvoVio

@@ -262,3 +262,53 @@ namespace GarvoVio {
     internal BridgeNotSubmittedException(Guid id, string detail) : base(detail) { RequestId = id; }
   }
 }
+
+namespace GarvoVio {
+  static class LoadEpochPolicy {
+    /// <summary>
+    /// The handshake's load_epoch in canonical unsigned decimal. Without an exact epoch no
+    /// mutation may be framed, so anything else is a bridge that cannot be used.
+    /// </summary>
+    internal static ulong Parse(System.Collections.Generic.Dictionary<string, string> metadata) {
+      string text; ulong epoch;
+      if (metadata == null || !metadata.TryGetValue("load_epoch", out text) ||
+          !ulong.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out epoch) ||
+          epoch.ToString(CultureInfo.InvariantCulture) != text)
+        throw new BridgeUnavailableException("The game bridge did not report an exact load epoch; no change can be sent.");
+      return epoch;
+    }
+  }
+
+  /// <summary>
+  /// The shape of a journaled mutation, judged without today's catalogue limits so that a record
+  /// keeps its exact original evidence after the catalogue changes.
+  /// </summary>
+  static class HistoricalMutation {
+    internal static bool IsShapeAllowed(string verb, string key, string amountJson) {
+      int amount;
+      if (verb == null || key == null || amountJson == null ||
+          !int.TryParse(amountJson, NumberStyles.None, CultureInfo.InvariantCulture, out amount) ||
+          amount.ToString(CultureInfo.InvariantCulture) != amountJson) return false;
+      if (verb == "add") return amount >= 1 && InstalledCatalogIndex.IsStableKey(key, false);
+      return BridgeRequest.IsAllowed(verb, key, amountJson, true);
+    }
+  }
+
+  // No job sends a professional verb and the code names none, so this family recognizes none.
+  static class ProfessionalActions {
+    internal static bool IsFeatureVerb(string verb) { return false; }
+    internal static bool IsAllowed(string verb, string key, int amount, bool mutation) { return false; }
+    internal static bool IsMutation(string verb) { return false; }
+    internal static bool Verified(BridgeReply reply, string verb, int amount) { return false; }
+    internal static string ConflictDomain(string verb) { return null; }
+  }
+
+  // No job sends a settlement verb and the code names none, so this family recognizes none.
+  static class SettlementActions {
+    internal static bool IsFeatureVerb(string verb) { return false; }
+    internal static bool IsAllowed(string verb, string key, int amount, bool mutation) { return false; }
+    internal static bool IsMutation(string verb) { return false; }
+    internal static bool Verified(BridgeReply reply, string verb, int amount) { return false; }
+    internal static string ConflictDomain(string verb) { return null; }
+  }
+}

@@ -23,7 +23,12 @@ namespace GarvoVio
             if (string.IsNullOrEmpty(purpose) || purpose.IndexOfAny(new char[] { '\\', '/', '\0' }) >= 0)
                 throw new ArgumentException("Invalid owner purpose.");
             string sid;
-            using (WindowsIdentity identity = WindowsIdentity.GetCurrent()) sid = identity.User.Value;
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+            {
+                // Mono does not implement User; its Name still tells the users apart.
+                try { sid = identity.User.Value; }
+                catch (NotImplementedException) { sid = identity.Name; }
+            }
             string baseName = "Local\\" + purpose + "." + sid;
             eventName = baseName + ".ShowPanel";
             mutex = new Mutex(true, baseName, out IsOwner);

@@ -16,6 +16,146 @@ using System.Windows.Forms;
 using GarvoVio;
 
 namespace GarvoVio {
+/// <summary>
+/// The desktop trainer window. It starts passive: a hidden start stays hidden, a background start
+/// never takes activation, and nothing is sent to the game until a control asks for it.
+/// </summary>
+internal sealed class LiveTrainerForm : Form {
+    private readonly StartupOptions options;
+    private readonly OverlayHotkeyRegistration hotkey;
+    private readonly TextBox status = new TextBox();
+    private readonly TabControl sections = new TabControl();
+    private readonly ClientRequestPolicy policy = new ClientRequestPolicy(ClientRequestPolicy.MonotonicMilliseconds);
+    private bool initialShowSuppressed, closeRequested;
+    internal LiveTrainerForm(StartupOptions startup) {
+        options = startup;
+        hotkey = new OverlayHotkeyRegistration(OverlayHotkeySetting.Parse(options.OverlayHotkey));
+        Text = "Fallout 4 Live Trainer";
+        ClientSize = new Size(900, 680);
+        MinimumSize = new Size(760, 560);
+        Font = new Font("Segoe UI", 10F);
+        AutoScaleMode = AutoScaleMode.Dpi;
+        BackColor = Color.FromArgb(17, 25, 21);
+        ForeColor = Color.FromArgb(224, 238, 224);
+        var menu = new MenuStrip();
+        var tools = new ToolStripMenuItem("Tools");
+        tools.DropDownItems.Add("Choose game folder…", null, delegate { ChooseGameFolder(); });
+        tools.DropDownItems.Add("Browse installed catalogue…", null, delegate { new OfflineCatalogBrowser().Show(this); });
+        menu.Items.Add(tools);
+        var panel = new TableLayoutPanel { Dock = DockStyle.Fill, ColumnCount = 1, RowCount = 2, Padding = new Padding(12) };
+        panel.RowStyles.Add(new RowStyle(SizeType.Percent, 100F));
+        panel.RowStyles.Add(new RowStyle(SizeType.Absolute, 150F));
+        sections.Dock = DockStyle.Fill;
+        panel.Controls.Add(sections, 0, 0);
+        status.Dock = DockStyle.Fill;
+        status.Multiline = true;
+        status.ReadOnly = true;
+        status.ScrollBars = ScrollBars.Vertical;
+        status.BackColor = BackColor;
+        status.ForeColor = ForeColor;
+        panel.Controls.Add(status, 0, 1);
+        Controls.Add(panel);
+        Controls.Add(menu);
+        MainMenuStrip = menu;
+        Report("Ready. No game request is sent until a control asks for one.");
+    }
+
+    /// <summary>
+    /// Appends a line to the status box; any thread may call it.
+    /// </summary>
+    internal void Report(string message) {
+        if (InvokeRequired) { BeginInvoke((Action<string>)Report, message); return; }
+        status.AppendText(DateTime.Now.ToString("HH:mm:ss") + "  " + message + Environment.NewLine);
+    }
+
+    internal void ShowNormalPanelFromShortcut() {
+        if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal;
+        Show();
+        // The verified game keeps foreground; the panel then only shows behind it.
+        OverlayTarget target;
+        string reason;
+        bool gameForeground = OverlayPlatform.TryGetTarget(out target, out reason) && OverlayPlatform.IsForegroundGame(target);
+        if (OverlayUiPolicy.MayActivate(true, !gameForeground)) Activate();
+    }
+
+    protected override bool ShowWithoutActivation { get { return options.Background; } }
+
+    protected override void SetVisibleCore(bool value) {
+        if (OverlayUiPolicy.SuppressInitialVisibility(options.StartHidden, value, initialShowSuppressed)) {
+            initialShowSuppressed = true;
+            // The handle is still needed for the hotkey and the second-start signal.
+            if (!IsHandleCreated) CreateHandle();
+            value = false;
+        }
+        bool changed = value != Visible;
+        base.SetVisibleCore(value);
+        if (changed && IsHandleCreated) WriteRuntimeStatus();
+    }
+
+    protected override void OnHandleCreated(EventArgs e) {
+        base.OnHandleCreated(e);
+        // user32 is not there off Windows; the hotkey then counts as not registered.
+        try { hotkey.Attach(Handle); }
+        catch (EntryPointNotFoundException) { }
+        WriteRuntimeStatus();
+    }
+
+    protected override void OnHandleDestroyed(EventArgs e) {
+        hotkey.Detach();
+        base.OnHandleDestroyed(e);
+    }
+
+    protected override void WndProc(ref Message m) {
+        if (m.Msg == OverlayHotkeyRegistration.Message && m.WParam.ToInt32() == OverlayHotkeyRegistration.Id) {
+            OverlayHotkeyPressed();
+            return;
+        }
+        base.WndProc(ref m);
+    }
+
+    internal void OverlayHotkeyPressed() {
+    }
+
+    protected override void OnFormClosing(FormClosingEventArgs e) {
+        // A running request owns its journal record until it ends; the window closes after it.
+        if (OverlayUiPolicy.DeferExit(policy.Current != null, false)) {
+            e.Cancel = true;
+            closeRequested = true;
+            Report("A game request is still running; the trainer closes when it ends.");
+        }
+        base.OnFormClosing(e);
+    }
+
+    protected override void OnFormClosed(FormClosedEventArgs e) {
+        hotkey.Dispose();
+        base.OnFormClosed(e);
+    }
+
+    private void WriteRuntimeStatus() {
+        try {
+            using (Process self = Process.GetCurrentProcess()) {
+                System.IO.File.WriteAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "overlay-runtime-status.json"),
+                    OverlayRuntimeStatus.Serialize(self.Id, self.StartTime.ToUniversalTime().Ticks, options.OverlayHotkey,
+                        hotkey.Registered, hotkey.Error, options.StartHidden, Visible));
+            }
+        } catch (Exception error) {
+            Report("Overlay runtime status could not be written: " + error.Message);
+        }
+    }
+
+    private void ChooseGameFolder() {
+        using (var dialog = new FolderBrowserDialog { Description = "Choose the Fallout 4 folder (the one holding Fallout4.exe).", SelectedPath = GameFolder.Resolve() }) {
+            if (dialog.ShowDialog(this) != DialogResult.OK) return;
+            try {
+                GameFolder.Save(dialog.SelectedPath);
+                Report("Game folder: " + GameFolder.Resolve());
+            } catch (Exception error) {
+                Report("The game folder could not be saved: " + error.Message);
+            }
+        }
+    }
+}
+
 internal sealed class OfflineCatalogBrowser : Form {
     private readonly InstalledCatalogIndex index = InstalledCatalog.Current;
     private readonly TextBox query = new TextBox();

@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
+using System.IO;
 using System.Net.Security;
 using System.Runtime.InteropServices;
 using System.Security.Authentication;
@@ -21,11 +22,21 @@ namespace GarvoVio {
 /// never takes activation, and nothing is sent to the game until a control asks for it.
 /// </summary>
 internal sealed class LiveTrainerForm : Form {
+    internal delegate string GameWork(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, ClientOperationLease lease);
+    internal const string FrameKey = "Fallout4.esm|0002079e";
     private readonly StartupOptions options;
     private readonly OverlayHotkeyRegistration hotkey;
     private readonly TextBox status = new TextBox();
     private readonly TabControl sections = new TabControl();
+    private readonly ComboBox items = new ComboBox(), families = new ComboBox(), pieces = new ComboBox();
+    private readonly NumericUpDown quantity = new NumericUpDown();
+    private readonly Label progression = new Label { AutoSize = true };
+    private readonly Button special, chartLevel;
     private readonly ClientRequestPolicy policy = new ClientRequestPolicy(ClientRequestPolicy.MonotonicMilliseconds);
+    private readonly System.Windows.Forms.Timer deadlineTimer = new System.Windows.Forms.Timer { Interval = 100 };
+    // Written by the worker that read them; ItemBridgeSupport locks its own entries.
+    private volatile ItemBridgeSupport support;
+    private volatile ProgressionSnapshot snapshot;
     private bool initialShowSuppressed, closeRequested;
     internal LiveTrainerForm(StartupOptions startup) {
         options = startup;
@@ -57,7 +68,292 @@ internal sealed class LiveTrainerForm : Form {
         Controls.Add(panel);
         Controls.Add(menu);
         MainMenuStrip = menu;
+
+        FlowLayoutPanel connection = Section("Connection");
+        connection.Controls.Add(GameButton("Check connection", delegate { Start("ping", "capabilities", CheckConnectionWork, true); }));
+
+        FlowLayoutPanel itemSection = Section("Items");
+        items.DropDownStyle = ComboBoxStyle.DropDownList;
+        items.Width = 260;
+        items.Items.AddRange(Catalog.Items);
+        items.SelectedIndexChanged += delegate { BoundQuantity(); };
+        quantity.Minimum = 1;
+        itemSection.Controls.Add(items);
+        itemSection.Controls.Add(quantity);
+        itemSection.Controls.Add(GameButton("Read count", delegate {
+            CatalogItem item = (CatalogItem)items.SelectedItem;
+            Start("count", item.Key, delegate(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, ClientOperationLease lease) {
+                ItemBridgeSupport cache = support;
+                string result = ReadCount(game, exchange, item, ref cache);
+                support = cache;
+                return result;
+            }, true);
+        }));
+        itemSection.Controls.Add(GameButton("Add", delegate {
+            CatalogItem item = (CatalogItem)items.SelectedItem;
+            int amount = (int)quantity.Value;
+            Start("add", item.Key, (game, exchange, lease) => AddItem(game, exchange, policy, lease, item, amount, support), true);
+        }));
+        items.SelectedIndex = 0;
+        if (options.SelectedItemKey != null) {
+            int index = Array.FindIndex(Catalog.Items, item => item.Key == options.SelectedItemKey);
+            if (index >= 0) { items.SelectedIndex = index; quantity.Value = options.SelectedQuantity.Value; }
+            else Report("The selected catalogue key is not one of the trainer's items: " + options.SelectedItemKey);
+        }
+
+        FlowLayoutPanel armor = Section("Power armor");
+        families.DropDownStyle = pieces.DropDownStyle = ComboBoxStyle.DropDownList;
+        families.Width = 160;
+        pieces.Width = 220;
+        families.Items.AddRange(Catalog.ArmorSets);
+        families.SelectedIndexChanged += delegate {
+            pieces.Items.Clear();
+            pieces.Items.AddRange(((CatalogSet)families.SelectedItem).Pieces);
+            pieces.SelectedIndex = 0;
+        };
+        families.SelectedIndex = 0;
+        if (options.SelectedArmorFamily != null) {
+            families.SelectedIndex = Array.FindIndex(Catalog.ArmorSets, set => set.Name == options.SelectedArmorFamily);
+            foreach (CatalogItem piece in pieces.Items) {
+                if (string.Equals(piece.Key, options.SelectedArmorPiece, StringComparison.OrdinalIgnoreCase)) pieces.SelectedItem = piece;
+            }
+        }
+        armor.Controls.Add(families);
+        armor.Controls.Add(pieces);
+        armor.Controls.Add(GameButton("Restore piece", delegate {
+            CatalogItem piece = (CatalogItem)pieces.SelectedItem;
+            Start("add", piece.Key, (game, exchange, lease) => AddItem(game, exchange, policy, lease, piece, 1, support), true);
+        }));
+        armor.Controls.Add(GameButton("Spawn frame", delegate { Start("spawn_frame", FrameKey, (game, exchange, lease) => SpawnFrame(game, exchange, policy, lease), true); }));
+        foreach (int mode in new[] { 1, 0, 2 }) {
+            int fuelMode = mode;
+            armor.Controls.Add(GameButton(mode == 1 ? "Enable fuel" : mode == 0 ? "Restore fuel" : "Read fuel", delegate {
+                Start("fuel", "fuel", (game, exchange, lease) => Fuel(game, exchange, policy, lease, fuelMode), true);
+            }));
+        }
+
+        FlowLayoutPanel health = Section("Health, ammo and carry");
+        foreach (bool on in new[] { true, false }) {
+            bool enable = on;
+            health.Controls.Add(GameButton(on ? "God mode on" : "God mode off", delegate {
+                Start("godmode", "godmode", (game, exchange, lease) => GodMode(game, exchange, policy, lease, enable), true);
+            }));
+        }
+
+        FlowLayoutPanel progress = Section("Progression");
+        progress.Controls.Add(GameButton("Read progression", delegate {
+            Start("progression_status", "progression_status", delegate(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, ClientOperationLease lease) {
+                ProgressionSnapshot read;
+                string result = ReadProgression(exchange, out read);
+                snapshot = read;
+                return result;
+            }, true);
+        }));
+        special = GameButton("SPECIAL to 10", delegate { Start("special_to10", "special_to10", (game, exchange, lease) => SpecialTo10(game, exchange, policy, lease), true); });
+        chartLevel = GameButton("Reach chart level", delegate { Start("reach_chart_level", "reach_chart_level", (game, exchange, lease) => ReachChartLevel(game, exchange, policy, lease), true); });
+        // Both changes are offered only once a snapshot shows what they would change.
+        special.Enabled = chartLevel.Enabled = false;
+        progress.Controls.Add(special);
+        progress.Controls.Add(chartLevel);
+        progress.Controls.Add(GameButton("Master locks", delegate { Start("master_locks", "master_locks", (game, exchange, lease) => MasterLocks(game, exchange, policy, lease), true); }));
+        progress.SetFlowBreak(progress.Controls[progress.Controls.Count - 1], true);
+        progress.Controls.Add(progression);
+
+        if (options.PowerArmor) sections.SelectedTab = armor.Parent as TabPage;
+        if (options.HealthAmmoCarry) sections.SelectedTab = health.Parent as TabPage;
+        // A deadline is enforced on the UI thread even while the worker still waits on the game.
+        deadlineTimer.Tick += delegate {
+            ClientOperationLease expired = policy.ExpireCurrent();
+            if (expired == null) return;
+            if (expired.DeadlineAction != null) expired.DeadlineAction();
+            if (closeRequested) Close();
+        };
+        deadlineTimer.Start();
+        // The start-up check is not a desktop action, so its result stays in the status box.
+        if (options.CheckConnection) Shown += delegate { Start("ping", "capabilities", CheckConnectionWork, false); };
         Report("Ready. No game request is sent until a control asks for one.");
+    }
+
+    private FlowLayoutPanel Section(string name) {
+        var page = new TabPage(name) { BackColor = BackColor, ForeColor = ForeColor };
+        var flow = new FlowLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(12) };
+        page.Controls.Add(flow);
+        sections.TabPages.Add(page);
+        return flow;
+    }
+
+    private static Button GameButton(string text, EventHandler click) {
+        var button = new Button { Text = text, AutoSize = true, ForeColor = Color.Black, BackColor = SystemColors.Control };
+        button.Click += click;
+        return button;
+    }
+
+    private string CheckConnectionWork(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, ClientOperationLease lease) {
+        ItemBridgeSupport probed;
+        string result = CheckConnection(game, exchange, () => IsDisposed || !policy.MaySend(lease), out probed);
+        support = probed;
+        return result;
+    }
+
+    private void BoundQuantity() {
+        // The bound is the installed catalogue's; without a catalogue row nothing can be added.
+        quantity.Maximum = Math.Max(1, Catalog.MaximumFor(((CatalogItem)items.SelectedItem).Key));
+    }
+
+    /// <summary>
+    /// One request at a time: the lease is taken here on the UI thread, the work runs on a worker
+    /// that carries the lease for the transport budget, and only the owning lease may publish.
+    /// </summary>
+    private void Start(string verb, string key, GameWork work, bool desktop) {
+        if (policy.Current != null) { Report("Another game request is still running; wait for its result."); return; }
+        ClientOperationLease lease = policy.Begin(new ActionScope(verb, key));
+        lease.DeadlineAction = delegate { Report("Failed to confirm within 10 seconds; result unconfirmed. Any change record is kept; do not repeat the change until its result is verified."); };
+        var worker = new Thread(delegate() {
+            ClientRequestPolicy.ThreadLease = lease;
+            string message;
+            try {
+                GameIdentity game = GameIdentity.Read();
+                message = work(game, request => BridgeTransport.Execute(game, request), lease);
+            } catch (Exception error) {
+                message = error.Message;
+            }
+            ClientRequestPolicy.ThreadLease = null;
+            try { BeginInvoke((Action)delegate { Publish(lease, message, desktop); }); }
+            catch (InvalidOperationException) { }
+        });
+        worker.IsBackground = true;
+        worker.Start();
+    }
+
+    private void Publish(ClientOperationLease lease, string message, bool desktop) {
+        if (!policy.Publish(lease, delegate { Report(message); })) return;
+        policy.Finish(lease);
+        special.Enabled = chartLevel.Enabled = snapshot != null;
+        if (snapshot != null) progression.Text = Describe(snapshot);
+        if (ClientUiPolicy.ResultVisible(desktop, false, false, closeRequested)) MessageBox.Show(this, message, Text);
+        if (closeRequested) Close();
+    }
+
+    // ---- Job steps. Each takes the verified game and its exchange, so tests run them as they are.
+
+    static BridgeReply Handshake(Func<BridgeRequest, BridgeReply> exchange) {
+        BridgeReply reply = exchange(new BridgeRequest("ping", "capabilities", "0", false));
+        reply.Capabilities();
+        return reply;
+    }
+
+    internal static string CheckConnection(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, Func<bool> cancelled, out ItemBridgeSupport probed) {
+        BridgeReply reply = Handshake(exchange);
+        HashSet<string> capabilities = reply.Capabilities();
+        Dictionary<string, string> metadata = reply.Metadata();
+        string text = "Connected: runtime " + metadata["runtime"] + ", protocol " + metadata["protocol"] +
+            ", load epoch " + LoadEpochPolicy.Parse(metadata) + ".\r\nCapabilities: " + string.Join(", ", capabilities) + ".";
+        string reason;
+        if (metadata.TryGetValue("catalogue_reason", out reason)) text += "\r\nCatalogue: " + reason;
+        probed = ItemBridgeSupport.Probe(game, capabilities.Contains("count"), exchange, cancelled);
+        return text + "\r\n" + probed.Summary(game);
+    }
+
+    internal static string ReadCount(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, CatalogItem item, ref ItemBridgeSupport cache) {
+        BridgeReply reply = exchange(new BridgeRequest("count", item.Key, "0", false));
+        cache = ItemBridgeSupport.Lazy(game, cache);
+        cache.Remember(item, reply);
+        return VerifiedResults.Count(reply) ? item.Name + ": " + reply.After + " in inventory."
+            : item.Name + ": count not verified (" + reply.Status + "; " + reply.Detail + ").";
+    }
+
+    internal static string AddItem(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, ClientRequestPolicy policy, ClientOperationLease lease, CatalogItem item, int amount, ItemBridgeSupport cache) {
+        string note = "";
+        if (item.NeedsUpdatedBridge) {
+            // The support check is repeated right before the change, whatever was cached.
+            string blocked = cache == null ? "Check connection to verify ammo support for this game session." : cache.BlockReason(item, game);
+            if (blocked != null) note = blocked + " ";
+            ItemBridgeStatus fresh = ItemBridgeStatus.VerifyFresh(item, exchange);
+            if (!fresh.Supported) return note + "Not added: " + fresh.Reason;
+        }
+        return note + Mutate(game, exchange, policy, lease, "add", item.Key, amount, "Add " + amount + " × " + item.Name, reply => VerifiedResults.Add(reply, amount));
+    }
+
+    internal static string SpawnFrame(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, ClientRequestPolicy policy, ClientOperationLease lease) {
+        return Mutate(game, exchange, policy, lease, "spawn_frame", FrameKey, 1, "Spawn a power armor frame", VerifiedResults.Frame);
+    }
+
+    /// <summary>
+    /// Mode 1 enables unlimited fuel, 0 restores normal use, 2 only reads the current mode.
+    /// </summary>
+    internal static string Fuel(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, ClientRequestPolicy policy, ClientOperationLease lease, int mode) {
+        if (mode != 2) return Mutate(game, exchange, policy, lease, "fuel", "fuel", mode, mode == 1 ? "Enable power armor fuel" : "Restore power armor fuel", reply => VerifiedResults.Fuel(reply, mode));
+        BridgeReply read = exchange(new BridgeRequest("fuel", "fuel", "2", false));
+        return VerifiedResults.Fuel(read, 2) ? "Power armor fuel is " + (read.After == 1 ? "enabled." : "normal.")
+            : "Fuel state not verified (" + read.Status + "; " + read.Detail + ").";
+    }
+
+    internal static string GodMode(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, ClientRequestPolicy policy, ClientOperationLease lease, bool on) {
+        return Mutate(game, exchange, policy, lease, "godmode", "godmode", on ? 1 : 0, on ? "Health, ammo and carry on" : "Health, ammo and carry off", VerifiedResults.GodModeAcknowledged);
+    }
+
+    /// <summary>
+    /// The four Locksmith ranks are read first; the change is verified against that observation.
+    /// </summary>
+    internal static string MasterLocks(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, ClientRequestPolicy policy, ClientOperationLease lease) {
+        int observed = 0;
+        for (int bit = 0; bit < Catalog.LockPerks.Length; bit++) {
+            BridgeReply owned = exchange(new BridgeRequest("hasperk", Catalog.LockPerks[bit], "0", false));
+            if (!owned.IsOk) throw new InvalidDataException("Lock perk could not be read: " + owned.Detail);
+            if (owned.After == 1) observed |= 1 << bit;
+        }
+        return Mutate(game, exchange, policy, lease, "master_locks", "master_locks", 1, "Master locks", reply => VerifiedResults.MasterLocks(reply, observed));
+    }
+
+    internal static string ReadProgression(Func<BridgeRequest, BridgeReply> exchange, out ProgressionSnapshot read) {
+        read = ProgressionSnapshot.Parse(exchange(new BridgeRequest("progression_status", "progression_status", "0", false)));
+        return Describe(read);
+    }
+
+    static string Describe(ProgressionSnapshot read) {
+        string[] names = { "S", "P", "E", "C", "I", "A", "L" };
+        var values = new List<string>();
+        for (int i = 0; i < 7; i++) values.Add(names[i] + " " + read.Base[i] + "/" + read.Effective[i]);
+        return "Level " + read.Level + "; SPECIAL base/effective " + string.Join(", ", values) + "; missing perk ranks " + read.Missing + ".";
+    }
+
+    internal static string SpecialTo10(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, ClientRequestPolicy policy, ClientOperationLease lease) {
+        return Mutate(game, exchange, policy, lease, "special_to10", "special_to10", 1, "SPECIAL to 10", ProgressionSnapshot.SpecialVerified);
+    }
+
+    internal static string ReachChartLevel(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, ClientRequestPolicy policy, ClientOperationLease lease) {
+        return Mutate(game, exchange, policy, lease, "reach_chart_level", "reach_chart_level", 50, "Reach chart level 50", ProgressionSnapshot.LevelVerified);
+    }
+
+    /// <summary>
+    /// Every change: a fresh handshake for the load epoch, a journal record saved before sending,
+    /// then the record is archived only on proof (applied, proven not run, or never submitted)
+    /// and otherwise kept for recovery.
+    /// </summary>
+    internal static string Mutate(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, ClientRequestPolicy policy, ClientOperationLease lease, string verb, string key, int amount, string summary, Func<BridgeReply, bool> verified) {
+        ulong epoch = LoadEpochPolicy.Parse(Handshake(exchange).Metadata());
+        var request = new BridgeRequest(Guid.NewGuid(), verb, key, amount.ToString(System.Globalization.CultureInfo.InvariantCulture), true, epoch);
+        var pending = new PendingResult { RequestId = request.Id, GamePid = game.Pid, GameStartTicks = game.StartTicks, Verb = verb, Key = key, Amount = amount, Summary = summary, LoadEpoch = epoch };
+        pending.SaveScoped();
+        string hash = InstalledCatalogIndex.Hash(File.ReadAllBytes(pending.RecordPath));
+        if (!policy.MaySend(lease)) {
+            pending.ArchiveNotSubmitted("local_pre_transport", "The request deadline passed before sending.", hash);
+            return summary + ": not sent; the request deadline passed first.";
+        }
+        BridgeReply reply;
+        try {
+            reply = exchange(request);
+        } catch (BridgeNotSubmittedException error) {
+            pending.ArchiveNotSubmitted("transport_before_write", error.Message, hash);
+            return summary + ": not sent. " + error.Message;
+        } catch (ResultUnknownException error) {
+            return summary + ": " + error.Message + " The change record is kept for recovery.";
+        }
+        if (!policy.MayPublish(lease) || !pending.Resolved(reply))
+            return summary + ": result not verified (" + reply.Status + "; " + reply.Detail + "). The change record is kept; do not repeat this change until its result is verified.";
+        pending.ArchiveResolved(reply);
+        return verified(reply) ? summary + ": done (before " + (reply.Before.HasValue ? reply.Before.ToString() : "-") + ", after " + (reply.After.HasValue ? reply.After.ToString() : "-") + ")."
+            : summary + ": proven not executed (" + reply.Detail + ").";
     }
 
     /// <summary>

@@ -1,0 +1,73 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+
+namespace GarvoVio {
+    /// <summary>
+    /// Runs every test group with one check delegate, in the style of the program's own checks.
+    /// </summary>
+    internal static class TestMain {
+        [STAThread]
+        static int Main() {
+            int passed = 0, failed = 0;
+            Action<bool, string> check = delegate(bool ok, string description) {
+                if (ok) { passed++; return; }
+                failed++;
+                Console.WriteLine("FAILED: " + description);
+            };
+            Action<Action<bool, string>>[] groups = { StartupTests.Run };
+            foreach (Action<Action<bool, string>> group in groups) {
+                try { group(check); }
+                catch (Exception error) { check(false, group.Method.DeclaringType.Name + " threw " + error); }
+            }
+            Console.WriteLine(passed + " passed, " + failed + " failed");
+            return failed == 0 ? 0 : 1;
+        }
+
+        internal static string Folder { get { return AppDomain.CurrentDomain.BaseDirectory; } }
+
+        /// <summary>
+        /// Starts the real program beside the tests under mono and returns its exit code, or -1
+        /// when it was still running after the wait (it is then ended).
+        /// </summary>
+        internal static int Program(string arguments, out string output, int waitMilliseconds = 60000, Func<bool> done = null) {
+            var start = new ProcessStartInfo("mono", "\"" + Path.Combine(Folder, "Program.exe") + "\" " + arguments) {
+                UseShellExecute = false, RedirectStandardOutput = true, WorkingDirectory = Folder };
+            using (Process process = Process.Start(start)) {
+                var text = process.StandardOutput.ReadToEndAsync();
+                var watch = Stopwatch.StartNew();
+                while (!process.HasExited && watch.ElapsedMilliseconds < waitMilliseconds && (done == null || !done())) Thread.Sleep(100);
+                int code = -1;
+                if (process.HasExited) code = process.ExitCode; else process.Kill();
+                process.WaitForExit();
+                output = text.Result;
+                return code;
+            }
+        }
+
+        /// <summary>
+        /// Runs the UI thread's messages until the condition holds or the time is up.
+        /// </summary>
+        internal static bool Pump(Func<bool> until, int milliseconds = 10000) {
+            var watch = Stopwatch.StartNew();
+            while (!until()) {
+                if (watch.ElapsedMilliseconds > milliseconds) return false;
+                Application.DoEvents();
+                Thread.Sleep(20);
+            }
+            return true;
+        }
+
+        internal static T Find<T>(Control parent, Func<T, bool> match) where T : Control {
+            foreach (Control child in parent.Controls) {
+                T found = child as T;
+                if (found != null && match(found)) return found;
+                found = Find(child, match);
+                if (found != null) return found;
+            }
+            return null;
+        }
+    }
+}

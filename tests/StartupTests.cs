@@ -29,9 +29,7 @@ namespace GarvoVio {
 
             // Modes not in this release: the message box is closed by a timer on the same thread.
             MethodInfo main = typeof(LiveTrainerForm).Assembly.GetType("GarvoVio.Program").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
-            using (var closer = new Timer { Interval = 500 }) {
-                closer.Tick += delegate { foreach (Form open in new List<Form>(System.Linq.Enumerable.Cast<Form>(Application.OpenForms))) open.Close(); };
-                closer.Start();
+            using (TestMain.DialogCloser()) {
                 check((int)main.Invoke(null, new object[] { new[] { "--crafting" } }) == 2, "a mode not in this release shows its message and exits 2");
             }
             bool refused = false;

@@ -17,7 +17,7 @@ namespace GarvoVio {
                 failed++;
                 Console.WriteLine("FAILED: " + description);
             };
-            Action<Action<bool, string>>[] groups = { StartupTests.Run };
+            Action<Action<bool, string>>[] groups = { StartupTests.Run, GameJobTests.Run };
             foreach (Action<Action<bool, string>> group in groups) {
                 try { group(check); }
                 catch (Exception error) { check(false, group.Method.DeclaringType.Name + " threw " + error); }
@@ -58,6 +58,18 @@ namespace GarvoVio {
                 Thread.Sleep(20);
             }
             return true;
+        }
+
+        /// <summary>
+        /// Closes every modal dialog, such as a result message box, on the UI thread's next ticks.
+        /// </summary>
+        internal static System.Windows.Forms.Timer DialogCloser() {
+            var closer = new System.Windows.Forms.Timer { Interval = 300 };
+            closer.Tick += delegate {
+                foreach (Form open in new System.Collections.Generic.List<Form>(System.Linq.Enumerable.Cast<Form>(Application.OpenForms))) if (open.Modal) open.Close();
+            };
+            closer.Start();
+            return closer;
         }
 
         internal static T Find<T>(Control parent, Func<T, bool> match) where T : Control {

@@ -31,6 +31,7 @@ internal sealed class LiveTrainerForm : Form {
     private readonly ComboBox items = new ComboBox(), families = new ComboBox(), pieces = new ComboBox();
     private readonly NumericUpDown quantity = new NumericUpDown();
     private readonly Label progression = new Label { AutoSize = true };
+    private readonly ListBox recovery = new ListBox { Width = 820, Height = 300, HorizontalScrollbar = true };
     private readonly Button special, chartLevel;
     private readonly ClientRequestPolicy policy = new ClientRequestPolicy(ClientRequestPolicy.MonotonicMilliseconds);
     private readonly System.Windows.Forms.Timer deadlineTimer = new System.Windows.Forms.Timer { Interval = 100 };
@@ -159,6 +160,17 @@ internal sealed class LiveTrainerForm : Form {
         progress.SetFlowBreak(progress.Controls[progress.Controls.Count - 1], true);
         progress.Controls.Add(progression);
 
+        FlowLayoutPanel recoverySection = Section("Recovery");
+        recoverySection.Controls.Add(recovery);
+        recoverySection.Controls.Add(GameButton("Look up original result", delegate {
+            var item = recovery.SelectedItem as RecoveryItem;
+            if (item == null) { Report("Choose a preserved record first."); return; }
+            Start("result", item.Record.RequestId.ToString("D"), (game, exchange, lease) => LookUpOriginal(game, exchange, item.Record), true);
+        }));
+        recoverySection.Controls.Add(GameButton("Acknowledge after inspection", delegate { AcknowledgeSelected(); }));
+        ListRecords();
+
+        if (options.RecoverLastResult) sections.SelectedTab = recoverySection.Parent as TabPage;
         if (options.PowerArmor) sections.SelectedTab = armor.Parent as TabPage;
         if (options.HealthAmmoCarry) sections.SelectedTab = health.Parent as TabPage;
         // A deadline is enforced on the UI thread even while the worker still waits on the game.
@@ -230,6 +242,7 @@ internal sealed class LiveTrainerForm : Form {
         policy.Finish(lease);
         special.Enabled = chartLevel.Enabled = snapshot != null;
         if (snapshot != null) progression.Text = Describe(snapshot);
+        ListRecords();
         if (ClientUiPolicy.ResultVisible(desktop, false, false, closeRequested)) MessageBox.Show(this, message, Text);
         if (closeRequested) Close();
     }
@@ -331,6 +344,8 @@ internal sealed class LiveTrainerForm : Form {
     /// and otherwise kept for recovery.
     /// </summary>
     internal static string Mutate(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, ClientRequestPolicy policy, ClientOperationLease lease, string verb, string key, int amount, string summary, Func<BridgeReply, bool> verified) {
+        string refused = RecoveryGate(game, verb, key);
+        if (refused != null) return summary + ": refused. " + refused;
         ulong epoch = LoadEpochPolicy.Parse(Handshake(exchange).Metadata());
         var request = new BridgeRequest(Guid.NewGuid(), verb, key, amount.ToString(System.Globalization.CultureInfo.InvariantCulture), true, epoch);
         var pending = new PendingResult { RequestId = request.Id, GamePid = game.Pid, GameStartTicks = game.StartTicks, Verb = verb, Key = key, Amount = amount, Summary = summary, LoadEpoch = epoch };
@@ -354,6 +369,121 @@ internal sealed class LiveTrainerForm : Form {
         pending.ArchiveResolved(reply);
         return verified(reply) ? summary + ": done (before " + (reply.Before.HasValue ? reply.Before.ToString() : "-") + ", after " + (reply.After.HasValue ? reply.After.ToString() : "-") + ")."
             : summary + ": proven not executed (" + reply.Detail + ").";
+    }
+
+    // ---- Recovery of unconfirmed results.
+
+    /// <summary>
+    /// The preserved records: active ones (the legacy fixed slot and each per-request file) and
+    /// prior ones (from game sessions that ended). A record that cannot be read is a warning that
+    /// names it; nothing is moved then.
+    /// </summary>
+    internal sealed class RecoveryRecords {
+        internal readonly List<PendingResult> Active = new List<PendingResult>(), Prior = new List<PendingResult>();
+        internal string Warning;
+    }
+
+    internal sealed class RecoveryItem {
+        internal PendingResult Record;
+        internal bool Prior;
+        internal string Text;
+        public override string ToString() { return Text; }
+    }
+
+    internal static RecoveryRecords ReadRecords() {
+        var records = new RecoveryRecords();
+        string current = null;
+        try {
+            var active = new List<string>(PendingResult.ActiveFiles());
+            if (File.Exists(PendingResult.FilePath)) active.Insert(0, PendingResult.FilePath);
+            var prior = new List<string>(PendingResult.AdditionalPriorFiles());
+            if (File.Exists(PendingResult.PreviousFilePath)) prior.Insert(0, PendingResult.PreviousFilePath);
+            foreach (string file in active) {
+                current = file;
+                records.Active.Add(ReadRecord(file));
+            }
+            foreach (string file in prior) {
+                current = file;
+                records.Prior.Add(ReadRecord(file));
+            }
+        } catch (Exception error) {
+            records.Warning = "Recovery warning: " + (current ?? "the record listing") + ": " + error.Message + " Nothing was moved; every change is refused until this is dealt with by hand.";
+        }
+        return records;
+    }
+
+    static PendingResult ReadRecord(string file) {
+        PendingResult record = PendingResult.Parse(File.ReadAllText(file));
+        record.StoragePath = file;
+        return record;
+    }
+
+    /// <summary>
+    /// Runs before every change with the verified current game. Active records of ended sessions
+    /// are retired first; then every preserved record must allow the change. Null means allowed.
+    /// </summary>
+    internal static string RecoveryGate(GameIdentity current, string verb, string key) {
+        RecoveryRecords records = ReadRecords();
+        if (records.Warning != null) return records.Warning;
+        foreach (PendingResult active in records.Active.ToArray()) {
+            if (!active.CanRetireTo(current, active.CanAcknowledge())) continue;
+            if (!File.Exists(PendingResult.PreviousFilePath)) active.RetireToPreviousSession(current);
+            else active.RetireToAdditionalPrior(current, active.CanAcknowledge());
+            records.Active.Remove(active);
+            records.Prior.Add(active);
+        }
+        bool activePending = records.Active.Count > 0;
+        var priors = new List<PendingResult>(records.Prior);
+        if (priors.Count == 0) priors.Add(null);
+        foreach (PendingResult prior in priors) {
+            if (PendingResult.AllowsMutation(activePending, false, prior, current, prior != null && prior.CanAcknowledge(), verb, key)) continue;
+            PendingResult blocking = activePending ? records.Active[0] : prior;
+            return "An earlier change is unconfirmed: " + blocking.Summary + ". Look up its result or acknowledge it in Recovery first.";
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// A read-only result lookup by the original request id, for a record of the current session.
+    /// </summary>
+    internal static string LookUpOriginal(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, PendingResult record) {
+        if (record.GamePid != game.Pid || record.GameStartTicks != game.StartTicks)
+            return record.Summary + ": its game session has ended, so its result cannot be looked up; acknowledge it after inspecting the game.";
+        BridgeReply reply = exchange(new BridgeRequest("result", record.RequestId.ToString("D"), "0", false));
+        if (!record.Resolved(reply)) return record.Summary + ": result still unconfirmed (" + reply.Status + "; " + reply.Detail + "). The record is kept.";
+        record.ArchiveResolved(reply);
+        bool notRun = VerifiedResults.ProvenNotQueued(reply) || (record.LoadEpoch.HasValue && VerifiedResults.EpochNotExecuted(reply));
+        return record.Summary + (notRun ? ": proven not executed (" + reply.Detail + ")." : ": was applied (before " + reply.Before + ", after " + reply.After + ").") + " The record is archived.";
+    }
+
+    internal static string Acknowledge(PendingResult record, bool prior) {
+        if (!record.CanAcknowledge()) return record.Summary + ": its game session is still running; look up its result instead.";
+        if (prior) record.ArchivePriorAfterInspection();
+        else record.ArchiveAfterInspection();
+        return record.Summary + ": acknowledged after inspection and archived.";
+    }
+
+    private void ListRecords() {
+        RecoveryRecords records = ReadRecords();
+        recovery.Items.Clear();
+        if (records.Warning != null) { recovery.Items.Add(new RecoveryItem { Text = records.Warning }); Report(records.Warning); return; }
+        foreach (PendingResult record in records.Active) recovery.Items.Add(Item(record, false));
+        foreach (PendingResult record in records.Prior) recovery.Items.Add(Item(record, true));
+        if (recovery.Items.Count == 0) recovery.Items.Add(new RecoveryItem { Text = "No unconfirmed results are preserved." });
+    }
+
+    static RecoveryItem Item(PendingResult record, bool prior) {
+        return new RecoveryItem { Record = record, Prior = prior, Text = record.Summary + " · " + record.Verb + " " + record.Key + " × " + record.Amount +
+            " · " + (record.CanAcknowledge() ? "earlier game session" : "same game session") };
+    }
+
+    private void AcknowledgeSelected() {
+        var item = recovery.SelectedItem as RecoveryItem;
+        if (item == null || item.Record == null) { Report("Choose a preserved record first."); return; }
+        if (MessageBox.Show(this, "Have you inspected the game to see whether \"" + item.Record.Summary + "\" was applied?", Text, MessageBoxButtons.YesNo) != DialogResult.Yes) return;
+        try { Report(Acknowledge(item.Record, item.Prior)); }
+        catch (Exception error) { Report(error.Message); }
+        ListRecords();
     }
 
     /// <summary>

@@ -38,7 +38,8 @@ internal sealed class LiveTrainerForm : Form {
     // Written by the worker that read them; ItemBridgeSupport locks its own entries.
     private volatile ItemBridgeSupport support;
     private volatile ProgressionSnapshot snapshot;
-    private bool initialShowSuppressed, closeRequested;
+    private bool initialShowSuppressed, closeRequested, overlayShown;
+    private OverlayTarget overlayTarget;
     internal LiveTrainerForm(StartupOptions startup) {
         options = startup;
         hotkey = new OverlayHotkeyRegistration(OverlayHotkeySetting.Parse(options.OverlayHotkey));
@@ -220,12 +221,48 @@ internal sealed class LiveTrainerForm : Form {
         if (policy.Current != null) { Report("Another game request is still running; wait for its result."); return; }
         ClientOperationLease lease = policy.Begin(new ActionScope(verb, key));
         lease.DeadlineAction = delegate { Report("Failed to confirm within 10 seconds; result unconfirmed. Any change record is kept; do not repeat the change until its result is verified."); };
+        if (overlayShown) StartFromOverlay(lease, work);
+        else RunWorker(lease, work, desktop, null);
+    }
+
+    /// <summary>
+    /// An overlay action first gives foreground back to the game and waits until that is
+    /// confirmed and the action's keys are released; a refusal ends it with nothing sent.
+    /// </summary>
+    private void StartFromOverlay(ClientOperationLease lease, GameWork work) {
+        OverlayTarget target = overlayTarget;
+        IntPtr handle = Handle;
+        OverlayFocusReturn request;
+        string reason;
+        if (!OverlayPlatform.BeginFocusReturn(handle, target, () => policy.MaySend(lease), out request, out reason)) { Publish(lease, reason, false); return; }
+        bool confirmed = false;
+        var poll = new System.Windows.Forms.Timer { Interval = 50 };
+        poll.Tick += delegate {
+            if (!confirmed) {
+                FocusReturnProgress progress = OverlayPlatform.PollFocusReturn(handle, request, policy.MaySend(lease), out reason);
+                if (progress == FocusReturnProgress.Pending) return;
+                if (progress == FocusReturnProgress.Refused) { poll.Dispose(); Publish(lease, reason, false); return; }
+                confirmed = true;
+            }
+            // An ended lease is reported by the deadline timer.
+            if (!policy.MaySend(lease)) { poll.Dispose(); return; }
+            if (!OverlayUiPolicy.CanStartWork(OverlayPlatform.AreActionInputsReleased(), OverlayPlatform.IsForegroundGame(target), true)) return;
+            poll.Dispose();
+            RunWorker(lease, work, false, exchange => OverlayReadiness.RequireReady(() => exchange(new BridgeRequest("ping", "capabilities", "0", false)),
+                () => OverlayPlatform.IsForegroundGameOrOverlay(target, handle), Thread.Sleep));
+        };
+        poll.Start();
+    }
+
+    private void RunWorker(ClientOperationLease lease, GameWork work, bool desktop, Action<Func<BridgeRequest, BridgeReply>> ready) {
         var worker = new Thread(delegate() {
             ClientRequestPolicy.ThreadLease = lease;
             string message;
             try {
                 GameIdentity game = GameIdentity.Read();
-                message = work(game, request => BridgeTransport.Execute(game, request), lease);
+                Func<BridgeRequest, BridgeReply> exchange = request => BridgeTransport.Execute(game, request);
+                if (ready != null) ready(exchange);
+                message = work(game, exchange, lease);
             } catch (Exception error) {
                 message = error.Message;
             }
@@ -243,7 +280,7 @@ internal sealed class LiveTrainerForm : Form {
         special.Enabled = chartLevel.Enabled = snapshot != null;
         if (snapshot != null) progression.Text = Describe(snapshot);
         ListRecords();
-        if (ClientUiPolicy.ResultVisible(desktop, false, false, closeRequested)) MessageBox.Show(this, message, Text);
+        if (ClientUiPolicy.ResultVisible(desktop, false, overlayShown, closeRequested)) MessageBox.Show(this, message, Text);
         if (closeRequested) Close();
     }
 
@@ -504,7 +541,7 @@ internal sealed class LiveTrainerForm : Form {
         if (OverlayUiPolicy.MayActivate(true, !gameForeground)) Activate();
     }
 
-    protected override bool ShowWithoutActivation { get { return options.Background; } }
+    protected override bool ShowWithoutActivation { get { return options.Background || overlayShown; } }
 
     protected override void SetVisibleCore(bool value) {
         if (OverlayUiPolicy.SuppressInitialVisibility(options.StartHidden, value, initialShowSuppressed)) {
@@ -539,7 +576,34 @@ internal sealed class LiveTrainerForm : Form {
         base.WndProc(ref m);
     }
 
+    /// <summary>
+    /// The hotkey shows the trainer over the verified game without taking focus, and hides it
+    /// again with focus given back to the game.
+    /// </summary>
     internal void OverlayHotkeyPressed() {
+        string reason;
+        if (overlayShown) {
+            overlayShown = false;
+            Hide();
+            if (!OverlayPlatform.GuardedTryReturnFocus(Handle, overlayTarget, out reason)) Report(reason);
+            WriteRuntimeStatus();
+            return;
+        }
+        OverlayTarget target;
+        if (!OverlayPlatform.TryGetTarget(out target, out reason)) { Report("Overlay not shown: " + reason); return; }
+        try {
+            Rectangle bounds = OverlayPlatform.PlanBounds(target, OverlayPlatform.GetOverlayDpi(Handle));
+            overlayTarget = target;
+            overlayShown = true;
+            Show();
+            OverlayPlatform.PlaceWithoutActivation(Handle, bounds);
+            Report(target.Describe());
+        } catch (Exception error) {
+            overlayShown = false;
+            Hide();
+            Report("Overlay not shown: " + error.Message);
+        }
+        WriteRuntimeStatus();
     }
 
     protected override void OnFormClosing(FormClosingEventArgs e) {

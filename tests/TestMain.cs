@@ -17,7 +17,7 @@ namespace GarvoVio {
                 failed++;
                 Console.WriteLine("FAILED: " + description);
             };
-            Action<Action<bool, string>>[] groups = { StartupTests.Run, GameJobTests.Run, RecoveryTests.Run };
+            Action<Action<bool, string>>[] groups = { StartupTests.Run, GameJobTests.Run, RecoveryTests.Run, OverlayTests.Run };
             foreach (Action<Action<bool, string>> group in groups) {
                 try { group(check); }
                 catch (Exception error) { check(false, group.Method.DeclaringType.Name + " threw " + error); }

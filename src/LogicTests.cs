@@ -6,13 +6,19 @@ namespace GarvoVio {
     /// </summary>
     internal static class LogicTests {
         internal static int Run(string[] args) {
+            return RunGroups(GuardianTests.Run, ClientRequestPolicyTests.Run, NativeProgressionDetailTests.Run, OverlayPlatformPureTests.Run);
+        }
+
+        /// <summary>
+        /// Prints each failed description and the closing counts; 0 only when none failed.
+        /// </summary>
+        internal static int RunGroups(params Action<Action<bool, string>>[] groups) {
             int passed = 0, failed = 0;
             Action<bool, string> check = delegate(bool ok, string description) {
                 if (ok) { passed++; return; }
                 failed++;
                 Console.WriteLine("FAILED: " + description);
             };
-            Action<Action<bool, string>>[] groups = { GuardianTests.Run, ClientRequestPolicyTests.Run, NativeProgressionDetailTests.Run, OverlayPlatformPureTests.Run };
             foreach (Action<Action<bool, string>> group in groups) {
                 // A group that throws stops there; its exception counts as one failure.
                 try { group(check); }

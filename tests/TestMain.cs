@@ -6,24 +6,12 @@ using System.Windows.Forms;
 
 namespace GarvoVio {
     /// <summary>
-    /// Runs every test group with one check delegate, in the style of the program's own checks.
+    /// Runs every test group through the program's own check runner.
     /// </summary>
     internal static class TestMain {
         [STAThread]
         static int Main() {
-            int passed = 0, failed = 0;
-            Action<bool, string> check = delegate(bool ok, string description) {
-                if (ok) { passed++; return; }
-                failed++;
-                Console.WriteLine("FAILED: " + description);
-            };
-            Action<Action<bool, string>>[] groups = { StartupTests.Run, GameJobTests.Run, RecoveryTests.Run, OverlayTests.Run };
-            foreach (Action<Action<bool, string>> group in groups) {
-                try { group(check); }
-                catch (Exception error) { check(false, group.Method.DeclaringType.Name + " threw " + error); }
-            }
-            Console.WriteLine(passed + " passed, " + failed + " failed");
-            return failed == 0 ? 0 : 1;
+            return LogicTests.RunGroups(StartupTests.Run, GameJobTests.Run, RecoveryTests.Run, OverlayTests.Run);
         }
 
         internal static string Folder { get { return AppDomain.CurrentDomain.BaseDirectory; } }

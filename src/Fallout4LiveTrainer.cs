@@ -248,7 +248,7 @@ internal sealed class LiveTrainerForm : Form {
             if (!policy.MaySend(lease)) { poll.Dispose(); return; }
             if (!OverlayUiPolicy.CanStartWork(OverlayPlatform.AreActionInputsReleased(), OverlayPlatform.IsForegroundGame(target), true)) return;
             poll.Dispose();
-            RunWorker(lease, work, false, exchange => OverlayReadiness.RequireReady(() => exchange(new BridgeRequest("ping", "capabilities", "0", false)),
+            RunWorker(lease, work, false, exchange => OverlayReadiness.RequireReady(() => Handshake(exchange),
                 () => OverlayPlatform.IsForegroundGameOrOverlay(target, handle), Thread.Sleep));
         };
         poll.Start();
@@ -286,10 +286,9 @@ internal sealed class LiveTrainerForm : Form {
 
     // ---- Job steps. Each takes the verified game and its exchange, so tests run them as they are.
 
+    // Capabilities() and Metadata() admit the reply; neither is read before that.
     static BridgeReply Handshake(Func<BridgeRequest, BridgeReply> exchange) {
-        BridgeReply reply = exchange(new BridgeRequest("ping", "capabilities", "0", false));
-        reply.Capabilities();
-        return reply;
+        return exchange(new BridgeRequest("ping", "capabilities", "0", false));
     }
 
     internal static string CheckConnection(GameIdentity game, Func<BridgeRequest, BridgeReply> exchange, Func<bool> cancelled, out ItemBridgeSupport probed) {

@@ -462,9 +462,10 @@ internal sealed class LiveTrainerForm : Form {
         RecoveryRecords records = ReadRecords();
         if (records.Warning != null) return records.Warning;
         foreach (PendingResult active in records.Active.ToArray()) {
-            if (!active.CanRetireTo(current, active.CanAcknowledge())) continue;
+            bool ended = active.CanAcknowledge();
+            if (!active.CanRetireTo(current, ended)) continue;
             if (!File.Exists(PendingResult.PreviousFilePath)) active.RetireToPreviousSession(current);
-            else active.RetireToAdditionalPrior(current, active.CanAcknowledge());
+            else active.RetireToAdditionalPrior(current, ended);
             records.Active.Remove(active);
             records.Prior.Add(active);
         }
@@ -585,7 +586,6 @@ internal sealed class LiveTrainerForm : Form {
             overlayShown = false;
             Hide();
             if (!OverlayPlatform.GuardedTryReturnFocus(Handle, overlayTarget, out reason)) Report(reason);
-            WriteRuntimeStatus();
             return;
         }
         OverlayTarget target;
@@ -602,7 +602,6 @@ internal sealed class LiveTrainerForm : Form {
             Hide();
             Report("Overlay not shown: " + error.Message);
         }
-        WriteRuntimeStatus();
     }
 
     protected override void OnFormClosing(FormClosingEventArgs e) {
@@ -623,7 +622,7 @@ internal sealed class LiveTrainerForm : Form {
     private void WriteRuntimeStatus() {
         try {
             using (Process self = Process.GetCurrentProcess()) {
-                System.IO.File.WriteAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "overlay-runtime-status.json"),
+                File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "overlay-runtime-status.json"),
                     OverlayRuntimeStatus.Serialize(self.Id, self.StartTime.ToUniversalTime().Ticks, options.OverlayHotkey,
                         hotkey.Registered, hotkey.Error, options.StartHidden, Visible));
             }

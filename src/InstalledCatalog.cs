@@ -29,14 +29,16 @@ namespace GarvoVio {
         internal static InstalledCatalogIndex Load(string path) {
             byte[] bytes = File.ReadAllBytes(path);
             // Strict UTF-8 decoding, so a damaged file fails instead of changing names.
-            InstalledCatalogIndex index = Parse(new UTF8Encoding(false, true).GetString(bytes));
-            index.Sha256 = Hash(bytes);
-            return index;
+            return Parse(new UTF8Encoding(false, true).GetString(bytes), bytes);
         }
 
         internal static InstalledCatalogIndex Parse(string json) {
+            return Parse(json, new UTF8Encoding(false).GetBytes(json));
+        }
+
+        static InstalledCatalogIndex Parse(string json, byte[] bytes) {
             Dictionary<string, object> data = StrictJson.Object(StrictJson.Parse(json, 64 * 1024 * 1024));
-            var index = new InstalledCatalogIndex { Sha256 = Hash(new UTF8Encoding(false).GetBytes(json)) };
+            var index = new InstalledCatalogIndex { Sha256 = Hash(bytes) };
             try {
                 if (!(data["schema"] is long) || (long)data["schema"] != 1) throw new InvalidDataException("Unsupported installed catalogue schema.");
                 index.ContentSha256 = (string)data["content_sha256"];

@@ -153,7 +153,7 @@ internal sealed class LiveTrainerForm : Form {
         }));
         special = GameButton("SPECIAL to 10", delegate { Start("special_to10", "special_to10", (game, exchange, lease) => SpecialTo10(game, exchange, policy, lease), true); });
         chartLevel = GameButton("Reach chart level", delegate { Start("reach_chart_level", "reach_chart_level", (game, exchange, lease) => ReachChartLevel(game, exchange, policy, lease), true); });
-        // Both changes are offered only once a snapshot shows what they would change.
+        // Both changes are offered only once a progression snapshot has been read.
         special.Enabled = chartLevel.Enabled = false;
         progress.Controls.Add(special);
         progress.Controls.Add(chartLevel);
@@ -165,7 +165,7 @@ internal sealed class LiveTrainerForm : Form {
         recoverySection.Controls.Add(recovery);
         recoverySection.Controls.Add(GameButton("Look up original result", delegate {
             var item = recovery.SelectedItem as RecoveryItem;
-            if (item == null) { Report("Choose a preserved record first."); return; }
+            if (item == null || item.Record == null) { Report("Choose a preserved record first."); return; }
             Start("result", item.Record.RequestId.ToString("D"), (game, exchange, lease) => LookUpOriginal(game, exchange, item.Record), true);
         }));
         recoverySection.Controls.Add(GameButton("Acknowledge after inspection", delegate { AcknowledgeSelected(); }));

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Windows.Forms;
 
 namespace GarvoVio {
     /// <summary>Job 18: preserved records are read back, gate changes, and are resolved or acknowledged.</summary>
@@ -37,6 +38,14 @@ namespace GarvoVio {
             text = LiveTrainerForm.RecoveryGate(game, "godmode", "godmode");
             check(text != null && text.Contains(PendingResult.FilePath) && File.Exists(PendingResult.FilePath), "a malformed record blocks every change and is left in place");
             GameJobTests.ClearJournal();
+
+            // With nothing preserved, the list's only row is a note; looking it up asks for a record.
+            using (var form = new LiveTrainerForm(StartupOptions.Parse(new[] { "--recover-last-result" }))) {
+                form.Show();
+                TestMain.Find<ListBox>(form, list => true).SelectedIndex = 0;
+                TestMain.Find<Button>(form, button => button.Text == "Look up original result").PerformClick();
+                check(TestMain.Find<TextBox>(form, box => box.ReadOnly).Text.Contains("Choose a preserved record first."), "looking up the note row asks for a preserved record");
+            }
         }
     }
 }

@@ -294,7 +294,7 @@ namespace GarvoVio {
     }
   }
 
-  // No job sends a professional verb and the code names none, so this family recognizes none.
+  // Nothing sends a professional verb and the code names none, so this family recognizes none.
   static class ProfessionalActions {
     internal static bool IsFeatureVerb(string verb) { return false; }
     internal static bool IsAllowed(string verb, string key, int amount, bool mutation) { return false; }
@@ -303,7 +303,7 @@ namespace GarvoVio {
     internal static string ConflictDomain(string verb) { return null; }
   }
 
-  // No job sends a settlement verb and the code names none, so this family recognizes none.
+  // Nothing sends a settlement verb and the code names none, so this family recognizes none.
   static class SettlementActions {
     internal static bool IsFeatureVerb(string verb) { return false; }
     internal static bool IsAllowed(string verb, string key, int amount, bool mutation) { return false; }

@@ -284,7 +284,7 @@ internal sealed class LiveTrainerForm : Form {
         if (closeRequested) Close();
     }
 
-    // ---- Job steps. Each takes the verified game and its exchange, so tests run them as they are.
+    // ---- Game actions. Each takes the verified game and its exchange, so tests run them as they are.
 
     // Capabilities() and Metadata() admit the reply; neither is read before that.
     static BridgeReply Handshake(Func<BridgeRequest, BridgeReply> exchange) {

@@ -3,7 +3,7 @@ using System.IO;
 using System.Windows.Forms;
 
 namespace GarvoVio {
-    /// <summary>Job 20: the rules the overlay rests on, and its hotkey without a game.</summary>
+    /// <summary>The rules the overlay rests on, and its hotkey without a game.</summary>
     internal static class OverlayTests {
         internal static void Run(Action<bool, string> check) {
             FocusReturnWait wait = new OverlayFocusReturn(null, 1000).Wait;

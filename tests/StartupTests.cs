@@ -6,7 +6,7 @@ using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace GarvoVio {
-    /// <summary>Jobs 1-8: the program's start, its command-line jobs and its offline tools.</summary>
+    /// <summary>The program's start, its command-line options and its offline tools.</summary>
     internal static class StartupTests {
         internal static void Run(Action<bool, string> check) {
             string output;

@@ -11,7 +11,7 @@ namespace GarvoVio {
     internal static class TestMain {
         [STAThread]
         static int Main() {
-            return LogicTests.RunGroups(StartupTests.Run, GameJobTests.Run, RecoveryTests.Run, OverlayTests.Run);
+            return LogicTests.RunGroups(StartupTests.Run, GameActionTests.Run, RecoveryTests.Run, OverlayTests.Run);
         }
 
         internal static string Folder { get { return AppDomain.CurrentDomain.BaseDirectory; } }

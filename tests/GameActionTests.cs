@@ -4,8 +4,8 @@ using System.IO;
 using System.Windows.Forms;
 
 namespace GarvoVio {
-    /// <summary>Jobs 9-17 and 19: the form's own job steps against the stand-in bridge.</summary>
-    internal static class GameJobTests {
+    /// <summary>The form's own game actions against the stand-in bridge.</summary>
+    internal static class GameActionTests {
         internal static readonly GameIdentity Game = CurrentSession();
 
         /// <summary>This test process plays the game's session, so its records are of a live session.</summary>
@@ -52,7 +52,7 @@ namespace GarvoVio {
             check(LiveTrainerForm.SpecialTo10(Game, bridge.Exchange, policy, lease()).Contains("done") && Array.TrueForAll(bridge.Special, value => value == 10), "SPECIAL is raised to 10");
             check(LiveTrainerForm.ReachChartLevel(Game, bridge.Exchange, policy, lease()).EndsWith("done (before 12, after 50).") && bridge.Level == 50, "the chart level is reached");
 
-            // Error paths the jobs rest on.
+            // Error paths the actions rest on.
             ClearJournal();
             bridge.ReloadBeforeNextMutation = true;
             text = LiveTrainerForm.AddItem(Game, bridge.Exchange, policy, lease(), caps, 10, support);

@@ -59,7 +59,7 @@ namespace GarvoVio {
       using (var pipe = new NamedPipeClientStream(".", PipeName, PipeDirection.InOut, PipeOptions.Asynchronous)) {
         try { pipe.Connect(ClientRequestPolicy.TransportBudget(ConnectTimeoutMs)); } catch (TimeoutException) { throw new BridgeUnavailableException("Game bridge not connected. Launch Fallout 4 with F4SE after bridge installation."); }
         uint serverPid;
-        if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle, out serverPid) || (long)serverPid != game.Pid)
+        if (!GetNamedPipeServerProcessId(pipe.SafePipeHandle, out serverPid) || serverPid != game.Pid)
           throw new BridgeUnavailableException("The pipe server does not belong to the verified Fallout 4 process. Request blocked.");
         game.VerifyCurrent();
         ClientRequestPolicy.TransportBudget(ReplyTimeoutMs);

@@ -168,18 +168,18 @@ namespace GarvoVio {
         /// intersection, or Rectangle.Empty when they do not overlap.
         /// </summary>
         internal static Rectangle PlanBounds(Rectangle client, Rectangle work, int dpi) {
-            Rectangle available = OverlayPlatform.AvailableBounds(client, work);
+            Rectangle available = AvailableBounds(client, work);
             if (available.IsEmpty) {
                 return Rectangle.Empty;
             }
-            int margin = OverlayPlatform.ScaleDip(OverlayPlatform.MarginDip, dpi);
+            int margin = ScaleDip(MarginDip, dpi);
             // Capping each margin at (size - 1) / 2 always leaves at least one pixel for the
             // panel, so a tiny area shrinks the margin instead of giving a zero or negative size.
             // A 10-pixel-wide area with a 12-pixel margin gets margin 4 and width 2.
             int horizontalMargin = Math.Min(margin, (available.Width - 1) / 2);
             int verticalMargin = Math.Min(margin, (available.Height - 1) / 2);
-            int width = Math.Min(OverlayPlatform.ScaleDip(OverlayPlatform.PreferredWidthDip, dpi), available.Width - horizontalMargin * 2);
-            int height = Math.Min(OverlayPlatform.ScaleDip(OverlayPlatform.PreferredHeightDip, dpi), available.Height - verticalMargin * 2);
+            int width = Math.Min(ScaleDip(PreferredWidthDip, dpi), available.Width - horizontalMargin * 2);
+            int height = Math.Min(ScaleDip(PreferredHeightDip, dpi), available.Height - verticalMargin * 2);
             // The panel hugs the top-right corner of the visible game area. For client (100, 50,
             // 1600, 900) on work (0, 0, 1920, 1040) at 96 DPI: margin 12, size 780 x 600, X = 1700
             // - 12 - 780 = 908, Y = 50 + 12 = 62.
@@ -188,7 +188,7 @@ namespace GarvoVio {
 
         internal static Rectangle PlanBounds(OverlayTarget target) {
             return target != null
-                ? OverlayPlatform.PlanBounds(target.ClientBounds, target.WorkArea, target.Dpi)
+                ? PlanBounds(target.ClientBounds, target.WorkArea, target.Dpi)
                 : Rectangle.Empty;
         }
 
@@ -198,7 +198,7 @@ namespace GarvoVio {
         /// </summary>
         internal static Rectangle PlanBounds(OverlayTarget target, int effectiveDpi) {
             return target != null
-                ? OverlayPlatform.PlanBounds(target.ClientBounds, target.WorkArea, effectiveDpi)
+                ? PlanBounds(target.ClientBounds, target.WorkArea, effectiveDpi)
                 : Rectangle.Empty;
         }
 
@@ -420,10 +420,10 @@ namespace GarvoVio {
         internal static string DescribeCurrent() {
             OverlayTarget target;
             string reason;
-            bool available = OverlayPlatform.TryGetTarget(out target, out reason);
+            bool available = TryGetTarget(out target, out reason);
             Dictionary<string, object> values = new Dictionary<string, object> {
                 { "schema", 1 }, { "read_only", true }, { "available", available }, { "reason", reason },
-                { "runtime", "1.11.240.0" }, { "exclusive_fullscreen_overlay_support", "unverified" },
+                { "runtime", GameIdentity.ExpectedVersion }, { "exclusive_fullscreen_overlay_support", "unverified" },
                 // This endpoint describes geometry only; it never restores or focuses the game.
                 { "game_restored_resized_or_focused", false }, { "bridge_or_gameplay_request", false }
             };
@@ -576,8 +576,7 @@ namespace GarvoVio {
             }
             // Success needs both the API result and the game actually being foreground, followed
             // by one more validity and foreground check.
-            bool activationResult = SetForegroundWindow(target.Handle);
-            if (!activationResult || GetForegroundWindow() != target.Handle) {
+            if (!SetForegroundWindow(target.Handle) || GetForegroundWindow() != target.Handle) {
                 reason = "Windows did not return foreground to the verified game; no bridge action should be started.";
                 return false;
             }
@@ -593,7 +592,7 @@ namespace GarvoVio {
 
         internal static bool AreActionInputsReleased() {
             // Pointer buttons, Enter, Escape, Space, F8, modifiers and Windows keys must all be released.
-            int[] blocked = { 1, 2, 4, 5, 6, 13, 27, 32, 0x77, 0x10, 0x11, 0x12, 0x5B, 0x5C };
+            int[] blocked = { 1, 2, 4, 5, 6, 13, 27, 32, (int)OverlayHotkeySetting.VirtualKey, 0x10, 0x11, 0x12, 0x5B, 0x5C };
             foreach (int key in blocked) {
                 // The high bit of GetAsyncKeyState is set while a key is down. Any single held key
                 // blocks the action.

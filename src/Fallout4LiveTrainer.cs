@@ -937,21 +937,21 @@ internal sealed class ClientRequestPolicy {
 
 internal static class ClientRequestPolicyTests {
     internal static void Run(Action<bool,string> check) {
-        var stealthInventory = new ActionScope("add", "Fallout4.esm|0000000f");
+        var capsInventory = new ActionScope("add", "Fallout4.esm|0000000f");
         var reverseCase = new ActionScope("ADD", "FALLOUT4.ESM|0000000F");
         var differentInventory = new ActionScope("add", "Fallout4.esm|00075fe4");
-        check(stealthInventory.ConflictsWith(reverseCase) && reverseCase.ConflictsWith(stealthInventory), "request scopes compare exact semantic verb/key without casing bypass");
-        check(!stealthInventory.ConflictsWith(differentInventory) && !stealthInventory.ConflictsWith(new ActionScope("godmode", "godmode")), "unrelated inventory keys and God Mode do not inherit another action's conflict");
+        check(capsInventory.ConflictsWith(reverseCase) && reverseCase.ConflictsWith(capsInventory), "request scopes compare exact semantic verb/key without casing bypass");
+        check(!capsInventory.ConflictsWith(differentInventory) && !capsInventory.ConflictsWith(new ActionScope("godmode", "godmode")), "unrelated inventory keys and God Mode do not inherit another action's conflict");
         check(new ActionScope("godmode", "godmode").ConflictsWith(new ActionScope("GODMODE", "GODMODE")), "both God Mode directions share one conflict scope independent of amount");
         check(new ActionScope("fuel", "fuel").ConflictsWith(new ActionScope("FUEL", "FUEL")), "fuel enable and restore share one conflict scope independent of amount");
-        check(!stealthInventory.ConflictsWith(new ActionScope("count", "Fallout4.esm|0000000f")), "a read-only count has a separate request scope from an inventory mutation");
+        check(!capsInventory.ConflictsWith(new ActionScope("count", "Fallout4.esm|0000000f")), "a read-only count has a separate request scope from an inventory mutation");
         var removedFuture = new ActionScope("add", "RemovedContent.esl|000000ff");
-        check(removedFuture.ConflictsWith(new ActionScope("ADD", "removedcontent.esl|000000FF")) && !removedFuture.ConflictsWith(stealthInventory), "historical removed-content scopes retain exact conflicts without requiring today's catalogue");
+        check(removedFuture.ConflictsWith(new ActionScope("ADD", "removedcontent.esl|000000FF")) && !removedFuture.ConflictsWith(capsInventory), "historical removed-content scopes retain exact conflicts without requiring today's catalogue");
 
         // The closure captures now, so each assignment below moves the policy's clock.
         long now = 500; var policy = new ClientRequestPolicy(delegate { return now; });
-        var first = policy.Begin(stealthInventory);
-        check(first.Id != Guid.Empty && first.Scope.ConflictsWith(stealthInventory), "operation captures a nonempty independent identity and selected scope");
+        var first = policy.Begin(capsInventory);
+        check(first.Id != Guid.Empty && first.Scope.ConflictsWith(capsInventory), "operation captures a nonempty independent identity and selected scope");
         check(first.StartedMilliseconds == 500 && first.DeadlineMilliseconds == 10500, "ten-second deadline starts at action begin using injected monotonic time");
         check(object.ReferenceEquals(policy.Current, first) && policy.MaySend(first) && policy.MayPublish(first), "current unexpired operation alone may send and publish");
         ClientRequestPolicy.ThreadLease = first;
@@ -986,10 +986,10 @@ internal static class ClientRequestPolicyTests {
         now = 30001; check(!policy.MaySend(replacement) && !policy.MayPublish(replacement) && object.ReferenceEquals(policy.ExpireCurrent(), replacement), "each action has its own exact ten-second boundary");
         // The lease expires through the timer path only. Its identity must survive for later
         // recovery.
-        now = 40000; var pendingStealth = policy.Begin(stealthInventory); now = 50000; policy.ExpireCurrent();
-        check(pendingStealth.Id != Guid.Empty && pendingStealth.Scope.ConflictsWith(reverseCase), "deadline expiration preserves original GUID and conflict identity for durable recovery");
+        now = 40000; var pendingCaps = policy.Begin(capsInventory); now = 50000; policy.ExpireCurrent();
+        check(pendingCaps.Id != Guid.Empty && pendingCaps.Scope.ConflictsWith(reverseCase), "deadline expiration preserves original GUID and conflict identity for durable recovery");
         var later = policy.Begin(differentInventory);
-        check(!policy.Finish(pendingStealth) && object.ReferenceEquals(policy.Current, later), "late pending completion never retires a replacement operation through UI lifetime bookkeeping");
+        check(!policy.Finish(pendingCaps) && object.ReferenceEquals(policy.Current, later), "late pending completion never retires a replacement operation through UI lifetime bookkeeping");
         policy.Finish(later);
 
         now = 60000; var racing = new ClientRequestPolicy(delegate { return now; });

@@ -184,11 +184,11 @@ internal static class GuardianTests {
             }
             finally { InstalledCatalog.Current = oldCatalogue; }
             const string uuid = "30efd0dc-00fb-41cf-be06-ee277317fa31";
-            string emptyBase64 = new string('a', 32);
+            string base64Token = new string('a', 32);
             string signature = new string('A', 64);
-            // Fields are tab-separated: tag, transport GUID, emptyBase64, two numeric fields, then
+            // Fields are tab-separated: tag, transport GUID, base64Token, two numeric fields, then
             // operation, key, amount and signature.
-            string envelope = "g1\t" + uuid + "\t" + emptyBase64 + "\t123\t456\t";
+            string envelope = "g1\t" + uuid + "\t" + base64Token + "\t123\t456\t";
             check(GuardianIntent.Parse(envelope + "search\t\t0\t" + signature).Operation == "search",
                     "empty offline search uses canonical empty base64 field");
             check(GuardianIntent.Parse(envelope + "add\tSmall.esl|00000fff\t1\t" + signature).Id == Guid.Parse(uuid),
@@ -243,7 +243,7 @@ internal static class GuardianTests {
             check(mutationCalls == 1, "duplicate original intent never executes a second mutation after UNKNOWN");
             // A result intent carries its own fresh GUID and names the original GUID in the key
             // field.
-            GuardianIntent result = GuardianIntent.Parse("g1\t" + Guid.NewGuid().ToString("D") + "\t" + emptyBase64 +
+            GuardianIntent result = GuardianIntent.Parse("g1\t" + Guid.NewGuid().ToString("D") + "\t" + base64Token +
                 "\t123\t456\tresult\t" + uuid + "\t0\t" + signature);
             Dictionary<string, object> retrieved = ledger.Execute(result, 10000);
             // This call is served from the memo replaced by the first "ok" readback, so
@@ -280,7 +280,7 @@ internal static class GuardianTests {
             inFlight.Execute(mutation, 10000);
             check((string)inFlight.Execute(result, 10000)["state"] == "busy" && inFlightCalls == 1,
                   "an in-flight original returns busy without sending a result query or replay");
-            GuardianIntent rotated = GuardianIntent.Parse("g1\t" + Guid.NewGuid().ToString("D") + "\t" + emptyBase64 +
+            GuardianIntent rotated = GuardianIntent.Parse("g1\t" + Guid.NewGuid().ToString("D") + "\t" + base64Token +
                 "\t123\t456\tadd\tSmall.esl|00000fff\t1\t" + signature);
             check((string)inFlight.Execute(rotated, 10000)["state"] == "blocked" && inFlightCalls == 1,
                     "full mutation ledger refuses admission without evicting unresolved GUIDs");

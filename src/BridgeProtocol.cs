@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 
@@ -121,7 +122,7 @@ namespace GarvoVio {
     /// Admission requires runtime 1.11.240, protocol v1, a ready dispatcher and a capability list.
     /// An empty or repeated entry, as in "a,,b" or "a,a", rejects the whole list.
     /// </summary>
-    internal System.Collections.Generic.HashSet<string> Capabilities() {
+    internal HashSet<string> Capabilities() {
       if (!IsOk) throw new InvalidDataException("Bridge is not ready: " + Detail);
       var metadata = ParseHandshakeMetadata();
       string runtime, protocol, dispatcher, caps;
@@ -130,7 +131,7 @@ namespace GarvoVio {
           !metadata.TryGetValue("dispatcher", out dispatcher) || dispatcher != "ready" ||
           !metadata.TryGetValue("capabilities", out caps))
         throw new InvalidDataException("Bridge handshake did not verify the runtime, protocol and live game dispatcher.");
-      var result = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
+      var result = new HashSet<string>(StringComparer.Ordinal);
       foreach (string value in caps.Split(',')) {
         if (string.IsNullOrEmpty(value) || !result.Add(value)) throw new InvalidDataException("Invalid bridge capability list.");
       }
@@ -140,7 +141,7 @@ namespace GarvoVio {
     /// Detail is ';'-separated key=value pairs. Keys must be non-empty and unique, and a value may
     /// contain '=' because only the first '=' splits.
     /// </summary>
-    System.Collections.Generic.Dictionary<string, string> ParseHandshakeMetadata() {
+    Dictionary<string, string> ParseHandshakeMetadata() {
       // The optional diagnostic reason may itself contain ';'. Parse only its
       // authoritative prefix, then admit the reason as the final named field.
       if (Detail.StartsWith("catalogue_reason=", StringComparison.Ordinal))
@@ -149,7 +150,7 @@ namespace GarvoVio {
       // the reason "x;y" whole.
       int reasonStart = Detail.IndexOf(";catalogue_reason=", StringComparison.Ordinal);
       string prefix = reasonStart < 0 ? Detail : Detail.Substring(0, reasonStart);
-      var result = new System.Collections.Generic.Dictionary<string, string>(StringComparer.Ordinal);
+      var result = new Dictionary<string, string>(StringComparer.Ordinal);
       foreach (string part in prefix.Split(';')) {
         int split = part.IndexOf('=');
         if (split < 1 || result.ContainsKey(part.Substring(0, split))) throw new InvalidDataException("Invalid bridge handshake metadata.");
@@ -160,7 +161,7 @@ namespace GarvoVio {
       if (reasonStart >= 0) result.Add("catalogue_reason", Detail.Substring(reasonStart + ";catalogue_reason=".Length));
       return result;
     }
-    internal System.Collections.Generic.Dictionary<string, string> Metadata() {
+    internal Dictionary<string, string> Metadata() {
       // Metadata is returned only after passing the same admission checks that Capabilities
       // applies.
       Capabilities();
@@ -261,15 +262,13 @@ namespace GarvoVio {
     internal readonly Guid RequestId;
     internal BridgeNotSubmittedException(Guid id, string detail) : base(detail) { RequestId = id; }
   }
-}
 
-namespace GarvoVio {
   static class LoadEpochPolicy {
     /// <summary>
     /// The handshake's load_epoch in canonical unsigned decimal. Without an exact epoch no
     /// mutation may be framed, so anything else is a bridge that cannot be used.
     /// </summary>
-    internal static ulong Parse(System.Collections.Generic.Dictionary<string, string> metadata) {
+    internal static ulong Parse(Dictionary<string, string> metadata) {
       string text; ulong epoch;
       if (metadata == null || !metadata.TryGetValue("load_epoch", out text) ||
           !ulong.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out epoch) ||

@@ -1,20 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
-using System.Diagnostics.CodeAnalysis;
 using System.Drawing;
+using System.Globalization;
 using System.IO;
-using System.Net.Security;
-using System.Runtime.InteropServices;
-using System.Security.Authentication;
-using System.Security.Principal;
-using System.Security.Cryptography;
 using System.Threading;
-using System.Security.Cryptography.X509Certificates;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
-using GarvoVio;
 
 namespace GarvoVio {
 /// <summary>
@@ -383,7 +374,7 @@ internal sealed class LiveTrainerForm : Form {
         string refused = RecoveryGate(game, verb, key);
         if (refused != null) return summary + ": refused. " + refused;
         ulong epoch = LoadEpochPolicy.Parse(Handshake(exchange).Metadata());
-        var request = new BridgeRequest(Guid.NewGuid(), verb, key, amount.ToString(System.Globalization.CultureInfo.InvariantCulture), true, epoch);
+        var request = new BridgeRequest(Guid.NewGuid(), verb, key, amount.ToString(CultureInfo.InvariantCulture), true, epoch);
         var pending = new PendingResult { RequestId = request.Id, GamePid = game.Pid, GameStartTicks = game.StartTicks, Verb = verb, Key = key, Amount = amount, Summary = summary, LoadEpoch = epoch };
         pending.SaveScoped();
         string hash = InstalledCatalogIndex.Hash(File.ReadAllBytes(pending.RecordPath));

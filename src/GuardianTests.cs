@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
@@ -407,12 +408,12 @@ internal sealed class GuardianLedger {
             // handler. Any other completed state is served from the memo without contacting the
             // handler.
             if (completed.TryGetValue("state", out state) &&
-                (Convert.ToString(state, System.Globalization.CultureInfo.InvariantCulture) == "unknown" ||
-                 Convert.ToString(state, System.Globalization.CultureInfo.InvariantCulture) == "error")) {
+                (Convert.ToString(state, CultureInfo.InvariantCulture) == "unknown" ||
+                 Convert.ToString(state, CultureInfo.InvariantCulture) == "error")) {
                 fresh = Await(handler(intent), false, remainingMilliseconds);
                 object freshState;
                 if (fresh.TryGetValue("state", out freshState) &&
-                    Convert.ToString(freshState, System.Globalization.CultureInfo.InvariantCulture) == "ok")
+                    Convert.ToString(freshState, CultureInfo.InvariantCulture) == "ok")
                     cached.Result = Task.FromResult(new Dictionary<string, object>(fresh));
                 completed = fresh;
             }

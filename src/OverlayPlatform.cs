@@ -6,7 +6,6 @@ using System.Globalization;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Web.Script.Serialization;
-using System.Windows.Forms;
 
 namespace GarvoVio {
     /// <summary>

@@ -758,9 +758,9 @@ internal sealed class OfflineCatalogBrowser : Form {
             int matches;
             List<InstalledCatalogEntry> found = index.Search(filter, page, out matches);
             // A page past the end, for example after a narrower filter, jumps back to the last
-            // page. This assumes 40 rows per page, the same figure the Next check uses: 85 matches
-            // gives page (85-1)/40 = 2, and 0 matches gives Math.Max(0, -1/40) = 0.
-            if (found.Count == 0 && page > 0) { page = Math.Max(0, (matches - 1) / 40); found = index.Search(filter, page, out matches); }
+            // page of PageSize (40) rows, the size the Next check uses too: 85 matches gives page
+            // (85-1)/40 = 2, and 0 matches gives Math.Max(0, -1/40) = 0.
+            if (found.Count == 0 && page > 0) { page = Math.Max(0, (matches - 1) / InstalledCatalogIndex.PageSize); found = index.Search(filter, page, out matches); }
             rows.BeginUpdate();
             foreach (InstalledCatalogEntry entry in found) {
                 var item = new ListViewItem(new string[] {
@@ -775,7 +775,7 @@ internal sealed class OfflineCatalogBrowser : Form {
             previous.Enabled = page > 0;
             // Next stays enabled only while rows remain beyond this page. With 80 matches on page
             // index 1, 2*40 = 80 is not below 80, so it is disabled.
-            next.Enabled = (page + 1) * 40 < matches;
+            next.Enabled = (page + 1) * InstalledCatalogIndex.PageSize < matches;
             // Selecting the first row raises SelectedIndexChanged, which fills the details box
             // through ShowSelection.
             if (rows.Items.Count > 0) rows.Items[0].Selected = true; else details.Text = "No matching base forms.";

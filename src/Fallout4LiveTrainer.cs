@@ -831,7 +831,7 @@ internal sealed class ClientOperationLease {
     /// </summary>
     readonly Func<long> clock; volatile bool ended, expired; internal Action DeadlineAction; internal bool ShowStatus;
     internal ClientOperationLease(ActionScope scope, Func<long> now, long? absoluteDeadline = null) {
-        Scope = scope; ShowStatus = false; clock = now; StartedMilliseconds = now();
+        Scope = scope; clock = now; StartedMilliseconds = now();
         // The deadline saturates at long.MaxValue instead of overflowing. A start of 500 gives
         // 10500.
         long ends = StartedMilliseconds > long.MaxValue - 10000L ? long.MaxValue : StartedMilliseconds + 10000L;

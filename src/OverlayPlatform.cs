@@ -14,9 +14,7 @@ namespace GarvoVio {
     /// position.
     /// </summary>
     internal sealed class OverlayTarget {
-#pragma warning disable CS0649
         internal IntPtr Handle;
-#pragma warning restore CS0649
         internal GameIdentity Identity;
         internal Rectangle ClientBounds;
         internal Rectangle WorkArea;
@@ -57,10 +55,8 @@ namespace GarvoVio {
 
         [StructLayout(LayoutKind.Sequential)]
         private struct NativePoint {
-#pragma warning disable CS0649
             internal int X;
             internal int Y;
-#pragma warning restore CS0649
 
             internal NativePoint(int x, int y) {
                 X = x;
@@ -72,12 +68,10 @@ namespace GarvoVio {
 
         [StructLayout(LayoutKind.Sequential)]
         private struct NativeRect {
-#pragma warning disable CS0649
             internal int Left;
             internal int Top;
             internal int Right;
             internal int Bottom;
-#pragma warning restore CS0649
         }
 
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 
@@ -54,7 +56,7 @@ namespace GarvoVio {
         internal static System.Windows.Forms.Timer DialogCloser() {
             var closer = new System.Windows.Forms.Timer { Interval = 300 };
             closer.Tick += delegate {
-                foreach (Form open in new System.Collections.Generic.List<Form>(System.Linq.Enumerable.Cast<Form>(Application.OpenForms))) if (open.Modal) open.Close();
+                foreach (Form open in new List<Form>(Application.OpenForms.Cast<Form>())) if (open.Modal) open.Close();
             };
             closer.Start();
             return closer;
